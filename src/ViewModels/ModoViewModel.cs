@@ -1,0 +1,124 @@
+using AsyncAwaitBestPractices;
+using CuentasClaras.ClasesEventArgs;
+using CuentasClaras.Generales;
+using CuentasClaras.Models;
+using System.Windows.Input;
+
+namespace CuentasClaras.ViewModels
+{
+    class ModoViewModel : BaseViewModel
+    {
+        #region EventMannagers
+        readonly WeakEventManager _operacionCerrarCompletadoEventManager = new();
+
+        public event EventHandler OperacionCerrarCompletado
+        {
+            add => _operacionCerrarCompletadoEventManager.AddEventHandler(value);
+            remove => _operacionCerrarCompletadoEventManager.RemoveEventHandler(value);
+        }
+
+        void OnOperacionCerrarCompletado() => _operacionCerrarCompletadoEventManager.RaiseEvent(this, EventArgs.Empty, nameof(OperacionCerrarCompletado));
+        #endregion
+
+        #region Private
+        string _idUsuarioAutenticado = string.Empty;
+        string _textoLabel = string.Empty;
+        bool _controlesVisibles = false;
+        List<Hogar> _hogaresLoc = new();
+        #endregion
+
+        #region Publics
+        public string IdUsuarioAutenticado
+        {
+            get => _idUsuarioAutenticado;
+            set => SetProperty(ref _idUsuarioAutenticado, value);
+        }
+
+        public string TextoLabel
+        {
+            get => _textoLabel;
+            set => SetProperty(ref _textoLabel, value);
+        }
+
+        public bool ControlesVisibles
+        {
+            get => _controlesVisibles;
+            set => SetProperty(ref _controlesVisibles, value);
+        }
+
+        public List<Hogar> HogaresLoc
+        {
+            get => _hogaresLoc;
+            set => SetProperty(ref _hogaresLoc, value);
+        }
+
+        public ICommand RefrescarListaCommand { get; }
+        #endregion
+
+        #region Constructor
+        public ModoViewModel() { }
+        /// <summary>
+        /// The parameterless constructor leaves RefrescarListaCommand null; only this overload
+        /// wires the command and the initial texts.
+        /// </summary>
+        public ModoViewModel(string idUsuarioAutenticado)
+        {
+            IdUsuarioAutenticado = idUsuarioAutenticado;
+            RefrescarListaCommand = new Command(async () => await EjecutarRefrescarListaCommand());
+
+            TextoLabel = "Verificando sesión...";
+
+            Titulo = ConstApp.NombreApp;
+            Subtitulo = ConstApp.LabelHola;
+        }
+        #endregion
+
+        #region Metodos 
+        /// <summary>
+        /// Skipped while IsBusy is set, so repeated taps during a load start no second query
+        /// against the local database.
+        /// </summary>
+        async Task EjecutarRefrescarListaCommand()
+        {
+            if (IsBusy)
+                return;
+
+            string msgComplementoErr = "cargar los grupos almacenados de forma local en este dispositivo";
+
+            IsBusy = true;
+            try
+            {
+                Subtitulo = "Modo de uso";
+
+                ControlesVisibles = true;
+
+                TextoLabel = "2. Agrega un movimiento sin conexión, selecciona el hogar:";
+
+                // ConfigureAwait(false) means the code after this may resume off the UI thread, so
+                // the property setters below can raise change notifications from a background
+                // thread.
+                List<Hogar> hogaresLoc = await App.LocalDb.GetHogaresAsync().ConfigureAwait(false);
+                HogaresLoc = hogaresLoc.OrderBy(x => x.Nombre).ToList();
+
+                // NumGastos is set on the same objects already assigned to HogaresLoc, so views
+                // bound to it see the counts only if Hogar raises its own change notification.
+                foreach (Hogar hogarLoc in HogaresLoc)
+                {
+                    List<Gasto> gastos = await App.LocalDb.GetGastosHogarAsync(hogarLoc.Id).ConfigureAwait(false);
+                    hogarLoc.NumGastos = gastos.Count;
+                }
+            }
+            catch (Exception ex)
+            {
+                // OnOperacionCerrarCompletado is passed by name as the follow-up to run once the
+                // error has been reported, so a load failure ends with a close request.
+                OnFinalizadoGeneral(FinalizadoGeneralEventArgs.TiposFinalizado.ErrException, msgComplementoErr + ": " + ex.Message, Utils.GetDEVM(this, nameof(OnOperacionCerrarCompletado)));
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+        #endregion
+    }
+}
