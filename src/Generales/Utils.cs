@@ -18,7 +18,7 @@ class Utils
 	public static object[] GetParams(params object[] args) => args;
 	public static DatosEventoViewModel GetDEVM(BaseViewModel viewModel, string nombreMetodo, params object[] args) => new() { ViewModel = viewModel, NombreMetodo = nombreMetodo, ParametrosMetodo = GetParams(args) };
 
-	public static bool ConInternet() => Connectivity.NetworkAccess == NetworkAccess.Internet;
+	public static bool ConInternet() => Connectivity.NetworkAccess == Microsoft.Maui.Networking.NetworkAccess.Internet;
 	public static byte[] GenerateRandomBytes(int length)
 	{
 		byte[] bytes = new byte[length];

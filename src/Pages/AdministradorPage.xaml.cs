@@ -2,7 +2,6 @@ using System.Windows.Input;
 using CuentasClaras.ClasesAux;
 using CuentasClaras.ClasesEventArgs;
 using CuentasClaras.Generales;
-using CuentasClaras.Metodos;
 using CuentasClaras.ViewModels;
 
 namespace CuentasClaras.Pages;

@@ -264,7 +264,7 @@ public partial class HogarPage : ContentPage
                     }
                     else
                     {
-                        await Navigation.PushAsync(new DetalleGastoPage(App.UsuarioAutenticado.Id, _viewModel.Hogar, gasto));
+                        await Navigation.PushAsync(new DetalleGastoPage(App.UsuarioAutenticado.Id, _viewModel.Hogar, gasto, false));
                     }
                 }
                 else

@@ -1,6 +1,5 @@
 using CuentasClaras.ClasesEventArgs;
 using CuentasClaras.Generales;
-using CuentasClaras.Modelos;
 using CuentasClaras.ViewModels;
 
 namespace CuentasClaras.Pages;
@@ -48,9 +47,7 @@ public partial class InicioPage : ContentPage
         Dispatcher.DispatchAsync(async () => {
             // Marcando la página como "raiz", al hacerlo en el código
             // el "back button" no se despliega, usando un valor "por defecto"
-            Navigation.InsertPageBefore(new MainPage(reEscribirEnvioCodigo: false,
-                restorePreferenciaGuardarEmail: true,
-                email: email), // Restaurando la preferencia y el email correspondiente
+            Navigation.InsertPageBefore(new MainPage(false, true, email), // Restaurando el email correspondiente
                 this);
             await Navigation.PopAsync();
         });

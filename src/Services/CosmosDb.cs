@@ -951,7 +951,7 @@ namespace CuentasClaras.Services
         {
             // The index refers to Solicitudes or to Confirmaciones, depending on tipoNotificacion.
             // It must be valid for that list, or RemoveAt throws.
-            if (tipoNotificacion == ModelsPages.TipoNotificacion.SolicitudIntegrar)
+            if (tipoNotificacion == ModelsPages.TipoNotificacion.Solicitud)
             {
                 usuario.Solicitudes.RemoveAt(indiceNotificacionEnUsuario);
             }

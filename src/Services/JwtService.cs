@@ -81,7 +81,7 @@ namespace CuentasClaras.Services
             }
             var key = Encoding.ASCII.GetBytes(strJwtKeySS_Key);
 
-            string jwt = CryptoUtils.DecryptString(jwtCifrado, returnEmptyStringOnExecuteError: true);
+            string jwt = CryptoUtils.DecryptString(jwtCifrado, keyFixed: true);
             // A decryption failure yields the AuxDecryptError sentinel rather than an exception.
             if (jwt == ConstApp.AuxDecryptError)
             {
@@ -122,7 +122,7 @@ namespace CuentasClaras.Services
             string jwt = await GenerateJwtToken(idUsuario).ConfigureAwait(false);
             // The user id and email are saved before the token. If token generation fails, they
             // remain stored without a valid session.
-            await SecureStorage.SetAsync(JwtKeySS_Val, CryptoUtils.EncryptString(jwt, returnEmptyStringOnException: true)).ConfigureAwait(false);
+            await SecureStorage.SetAsync(JwtKeySS_Val, CryptoUtils.EncryptString(jwt, keyFixed: true)).ConfigureAwait(false);
         }
 
         /// <summary>

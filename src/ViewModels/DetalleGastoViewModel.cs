@@ -331,7 +331,7 @@ namespace CuentasClaras.ViewModels
                     // The same check, with the same arguments, also gates the delete. If it
                     // returns false, it exits without raising GuardarCompletado, and finally still
                     // clears IsBusy.
-                    if (!await ValidarCambioPrevioEnBdHogar(validarExiste: false, validarRecienActualizado: true)
+                    if (!await ValidarCambioPrevioEnBdHogar()
                             .ConfigureAwait(false))
                     {
                         return;
@@ -382,7 +382,7 @@ namespace CuentasClaras.ViewModels
             try
             {
                 // Delete always goes to the cloud. It has no offline branch, unlike saving.
-                if (!await ValidarCambioPrevioEnBdHogar(validarExiste: false, validarRecienActualizado: true)
+                if (!await ValidarCambioPrevioEnBdHogar()
                         .ConfigureAwait(false))
                 {
                     return;

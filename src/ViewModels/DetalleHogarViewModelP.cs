@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using WeakEventManager = AsyncAwaitBestPractices.WeakEventManager;
 
 namespace CuentasClaras.ViewModels
 {
@@ -292,6 +293,7 @@ namespace CuentasClaras.ViewModels
         /// Comando para cancelar la solicitud de registro enviada por invitación a un email de usuario en concreto
         /// </summary>
         public ICommand CancelarSolicitudRegistroCommand { get; }
+        public ICommand EnviarSolicitudCommand { get; }
         private async Task EjecutarCancelarSolicitudRegistroCommand(string idUsuarioNoRegistrado)
         {
             if (IsBusy)

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using AsyncAwaitBestPractices;
 using CuentasClaras.ClasesAux;
 using CuentasClaras.ClasesEventArgs;
-using CuentasClaras.Enums;
 using CuentasClaras.Generales;
 using CuentasClaras.Models;
 using CuentasClaras.Models.Local;
@@ -488,7 +487,7 @@ internal class HogarViewModel : BaseHogarViewModel
             // A failure while loading from the database is reported as a read/write error. A
             // failure while using cached data is reported as a general error.
             var errTipo = cargarDesdeBd ? FinalizadoGeneralEventArgs.TiposFinalizado.ErrRwBd :
-                FinalizadoGeneralEventArgs.TiposFinalizado.Err;
+                FinalizadoGeneralEventArgs.TiposFinalizado.ErrException;
 
             OnFinalizadoGeneral(errTipo, $"{msgComplementoErr}: {ex.Message}", noConsultarHogar ? devm : null);
         }

@@ -626,7 +626,7 @@ namespace CuentasClaras.ViewModels
                             body + EmailSmtp.GetBodySpanAdicional(
                             $"Si no realizaste esta solicitud, haz caso omiso a este correo. Te invitamos a que conozcas la App: {ConstApp.EmailLinkUrlApp}.",
                             false,
-                            spanFontSize: 18);
+                            tamFuente: 18);
                     }
 
                     Validacion validacion = await EmailSmtp.EnviarEmail(toEmail,

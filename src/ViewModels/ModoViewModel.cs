@@ -3,6 +3,7 @@ using CuentasClaras.ClasesEventArgs;
 using CuentasClaras.Generales;
 using CuentasClaras.Models;
 using System.Windows.Input;
+using WeakEventManager = AsyncAwaitBestPractices.WeakEventManager;
 
 namespace CuentasClaras.ViewModels
 {

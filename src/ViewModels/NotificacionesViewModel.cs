@@ -6,6 +6,8 @@ using CuentasClaras.ModelsPages;
 using CuentasClaras.Services;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using CuentasClaras.Generales;
+using WeakEventManager = AsyncAwaitBestPractices.WeakEventManager;
 
 namespace CuentasClaras.ViewModels
 { 

@@ -119,7 +119,7 @@ public partial class EncabezadoHogarView : ContentView
 
         // The list of existing descriptions passed to the detail page leaves out the
         // initial-balance entry.
-        Dispatcher.DispatchAsync(()=> Navigation.PushAsync(new DetalleGastoPage(App.UsuarioAutenticado.Id, _viewModel.Hogar, gastoCrear, crear: true, mostrarBotonBorrar: false,
+        Dispatcher.DispatchAsync(()=> Navigation.PushAsync(new DetalleGastoPage(App.UsuarioAutenticado.Id, _viewModel.Hogar, gastoCrear, nuevo: true, nombresOtrosGastosHogar:
             _viewModel.Gastos.Select(x=>x.Descripcion).Where(y=>!new string[] { ConstApp.NombreMovimientoBalanceInicial }.Contains(y)).ToList() 
              ),true));     
     }

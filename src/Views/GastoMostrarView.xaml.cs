@@ -1,5 +1,4 @@
 using CuentasClaras.Generales;
-using CuentasClaras.Utils;
 
 namespace CuentasClaras.Views;
 

@@ -38,7 +38,7 @@ public partial class ListaNotificacionesView : ContentView
         Dispatcher.Dispatch(() =>
         {
             // Only join requests act on Aceptar; other types do nothing.
-            if (notificacion.Tipo == Notificacion.TiposNotificacion.Solicitud)
+            if (notificacion.Tipo == TipoNotificacion.Solicitud)
                 _viewModel.ValidarHogarSolicitudAceptarCommand.Execute(notificacion);
         });
     }

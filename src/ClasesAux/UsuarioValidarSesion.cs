@@ -1,0 +1,7 @@
+namespace CuentasClaras.ClasesAux;
+
+class UsuarioValidarSesion
+{
+	public string? Id { get; set; }
+	public string? Email { get; set; }
+}

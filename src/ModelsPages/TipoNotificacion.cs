@@ -1,0 +1,7 @@
+namespace CuentasClaras.ModelsPages;
+
+enum TipoNotificacion
+{
+    Solicitud,
+    Confirmacion
+}
