@@ -15,6 +15,13 @@ namespace CuentasClaras.Services
     /// </summary>
     class CosmosDb
     {
+        /// <summary>
+        /// The account comes from settings (COSMOS_ENDPOINT, COSMOS_READ_KEY, COSMOS_WRITE_KEY). The
+        /// gateway mode talks to the service over its HTTPS REST API.
+        /// </summary>
+        private static readonly string Endpoint = Environment.GetEnvironmentVariable("COSMOS_ENDPOINT") ?? "https://cuentas-db.example:443/";
+        private static readonly CosmosClientOptions Opciones = new() { ConnectionMode = ConnectionMode.Gateway };
+
         private static CosmosClient cosmosReadClient;
         private static CosmosClient cosmosWriteClient;
 
@@ -22,7 +29,7 @@ namespace CuentasClaras.Services
         {
             if (cosmosReadClient == null)
             {
-                cosmosReadClient = new CosmosClient("https://cuentas-db.example:443/", "<cosmos-read-key>");
+                cosmosReadClient = new CosmosClient(Endpoint, Environment.GetEnvironmentVariable("COSMOS_READ_KEY") ?? "<cosmos-read-key>", Opciones);
             }
             return cosmosReadClient;
         }
@@ -31,7 +38,7 @@ namespace CuentasClaras.Services
         {
             if (cosmosWriteClient == null)
             {
-                cosmosWriteClient = new CosmosClient("https://cuentas-db.example:443/", "<cosmos-write-key>");
+                cosmosWriteClient = new CosmosClient(Endpoint, Environment.GetEnvironmentVariable("COSMOS_WRITE_KEY") ?? "<cosmos-write-key>", Opciones);
             }
             return cosmosWriteClient;
         }

@@ -16,8 +16,9 @@ namespace CuentasClaras.Services
         private static readonly string _emailGeneradorPass = "<SMTP_PASSWORD>";
         private static readonly SmtpClient _smtpServer = new()
         {
-            Port = 587,
-            Host = "smtp.gmail.com",
+            // The mail server comes from settings (SMTP_HOST, SMTP_PORT).
+            Port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587"),
+            Host = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.gmail.com",
             EnableSsl = true,
             UseDefaultCredentials = false,
             Credentials = new NetworkCredential(_emailGenerador, _emailGeneradorPass),
