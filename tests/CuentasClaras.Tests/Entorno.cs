@@ -22,6 +22,32 @@ static class Entorno
 
     public static Window Preparar() => Ventana.Value;
 
+    /// <summary>Sets the current version for Android as the administrator's screen does.</summary>
+    public static void FijarVersion(string valor)
+    {
+        var parametro = Services.CosmosDb.GetItemByPartitionKey<Models.ParametroApp>("VersionAndroid").Result
+            ?? new Models.ParametroApp { Codigo = "VersionAndroid", Valor = valor };
+        parametro.Valor = valor;
+        Services.CosmosDb.UpsertItem(parametro, "VersionAndroid").Wait();
+    }
+
+    /// <summary>A navigation page holding the page, not shown yet.</summary>
+    public static NavigationPage Navegacion(Func<Page> crear) => EnHiloPrincipal(() => new NavigationPage(crear()));
+
+    /// <summary>Shows the navigation page as the app's root, as App does with MainPage; the page gets Appearing.</summary>
+    public static void Mostrar(NavigationPage navegacion) => Preparar().Page = navegacion;
+
+    public static NavigationPage Abrir(Func<Page> crear)
+    {
+        var navegacion = Navegacion(crear);
+        EnHiloPrincipal(() => { Mostrar(navegacion); return 0; });
+        return navegacion;
+    }
+
+    /// <summary>The pages in the navigation stack, bottom first.</summary>
+    public static string[] Pila(NavigationPage navegacion) =>
+        EnHiloPrincipal(() => navegacion.Navigation.NavigationStack.Select(p => p.GetType().Name).ToArray());
+
     /// <summary>Runs the work on the app's main thread and waits for it and what it queued before.</summary>
     public static T EnHiloPrincipal<T>(Func<T> trabajo)
     {
