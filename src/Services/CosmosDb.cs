@@ -430,9 +430,9 @@ namespace CuentasClaras.Services
 
         /// <summary>
         /// Members whose Email equals the group id are the group's own placeholder members. Each
-        /// one gets a new Usuario with the same name, stored in the current group's partition.
-        /// Other members keep their ids. IdsUsuarios therefore keeps one entry per member found, in
-        /// query order.
+        /// one gets a new placeholder Usuario with the same name in the new group, whose id is its
+        /// Email and partition key. Other members keep their ids. IdsUsuarios therefore keeps one
+        /// entry per member found, in query order.
         /// </summary>
         public static async Task<ClasesAux.ValidacionHogar> CrearDuplicadoHogarSinMovimientos(Hogar hogarActual, string nombreNuevoHogar)
         {
@@ -441,21 +441,6 @@ namespace CuentasClaras.Services
             var usuariosAuxMadre = await CosmosDb.GetItemsByIds<Usuario>(hogarActual.IdsUsuarios).ConfigureAwait(false);
 
             List<string> IdsUsuariosNuevoHogar = new();
-
-            foreach (var usuario in usuariosAuxMadre)
-            {
-                if(usuario.Email == hogarActual.Id)
-                {
-                    var usuarioBalanceInicial = await CosmosDb.AgregarItem(new Usuario()
-                    { Nombre = usuario.Nombre }, 
-                    hogarActual.Id).ConfigureAwait(false);
-                    IdsUsuariosNuevoHogar.Add(usuarioBalanceInicial.Id);
-                }
-                else
-                {
-                    IdsUsuariosNuevoHogar.Add(usuario.Id);
-                }
-            }
             var hogarNuevo = new Hogar()
             {
                 Historico = false,
@@ -465,6 +450,21 @@ namespace CuentasClaras.Services
                 IdsUsuarios = IdsUsuariosNuevoHogar,
                 NombresUsuarios = new List<string>(hogarActual.NombresUsuarios)
             };
+
+            foreach (var usuario in usuariosAuxMadre)
+            {
+                if(usuario.Email == hogarActual.Id)
+                {
+                    var usuarioBalanceInicial = await CosmosDb.AgregarItem(new Usuario()
+                    { Nombre = usuario.Nombre, Email = hogarNuevo.Id }, 
+                    hogarNuevo.Id).ConfigureAwait(false);
+                    IdsUsuariosNuevoHogar.Add(usuarioBalanceInicial.Id);
+                }
+                else
+                {
+                    IdsUsuariosNuevoHogar.Add(usuario.Id);
+                }
+            }
 
             Hogar hogarAgregado = null;
             try

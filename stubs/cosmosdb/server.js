@@ -28,11 +28,19 @@ function rid(bytes) {
   return Buffer.from(bytes).toString("base64");
 }
 
-// documents: collection id -> array of documents
+// Document resource ids grow with each new document, as the service's do: queries without
+// ORDER BY return documents in that order.
+let nextRid = 1;
+const newRid = (coll) => coll.rid.replace(/=+$/, "") + String(nextRid++).padStart(10, "0");
+
+// documents: collection id -> array of documents, in the order they were created
 const documents = Object.fromEntries(COLLECTIONS.map((c) => [c.id, []]));
 if (args.data && fs.existsSync(args.data)) {
   const loaded = JSON.parse(fs.readFileSync(args.data, "utf8"));
-  for (const c of COLLECTIONS) documents[c.id] = loaded[c.id] || [];
+  for (const c of COLLECTIONS) {
+    documents[c.id] = loaded[c.id] || [];
+    for (const doc of documents[c.id]) doc._rid = newRid(c);
+  }
 }
 
 function save() {
@@ -137,8 +145,8 @@ function headerPartition(req) {
   return { given: true, value: values.length ? values[0] : undefined };
 }
 
-function stamp(coll, doc) {
-  doc._rid = doc._rid || crypto.randomBytes(12).toString("base64");
+function stamp(coll, doc, previous) {
+  doc._rid = previous ? previous._rid : newRid(coll);
   doc._self = `dbs/${DATABASE.rid}/colls/${coll.rid}/docs/${doc._rid}/`;
   doc._etag = `"${crypto.randomUUID()}"`;
   doc._attachments = "attachments/";
@@ -202,7 +210,7 @@ function handleDocs(req, res, coll, id, body) {
     const existing = docs.findIndex((d) => d.id === doc.id && sameValue(partitionValue(coll, d), partitionValue(coll, doc)));
     const upsert = String(req.headers["x-ms-documentdb-is-upsert"]).toLowerCase() === "true";
     if (existing >= 0 && !upsert) return error(res, 409, "Conflict", "Entity with the specified id already exists in the system.");
-    stamp(coll, doc);
+    stamp(coll, doc, docs[existing]);
     if (existing >= 0) docs[existing] = doc;
     else docs.push(doc);
     save();
@@ -222,7 +230,7 @@ function handleDocs(req, res, coll, id, body) {
     if (!sameValue(partitionValue(coll, doc), partitionValue(coll, docs[index]))) {
       return error(res, 400, "BadRequest", "PartitionKey extracted from document doesn't match the one specified in the header.");
     }
-    docs[index] = stamp(coll, doc);
+    docs[index] = stamp(coll, doc, docs[index]);
     save();
     return send(res, 200, doc, docHeaders(doc));
   }

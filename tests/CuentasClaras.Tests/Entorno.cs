@@ -37,10 +37,11 @@ static class Entorno
     /// <summary>Shows the navigation page as the app's root, as App does with MainPage; the page gets Appearing.</summary>
     public static void Mostrar(NavigationPage navegacion) => Preparar().Page = navegacion;
 
+    /// <summary>Shows the page and waits until what its Appearing started is done.</summary>
     public static NavigationPage Abrir(Func<Page> crear)
     {
         var navegacion = Navegacion(crear);
-        EnHiloPrincipal(() => { Mostrar(navegacion); return 0; });
+        Flujo.Ejecutar((ViewModels.BaseViewModel)navegacion.CurrentPage.BindingContext, () => Mostrar(navegacion));
         return navegacion;
     }
 
