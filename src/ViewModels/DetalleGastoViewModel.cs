@@ -224,8 +224,9 @@ namespace CuentasClaras.ViewModels
 
             string msgComplementoErr = "guardar el movimiento";
             // Runs before any field validation, so the connectivity check and its message come
-            // first even when the form is also invalid.
-            if (!ValidarInternet(msgComplementoErr, conMensaje: true))
+            // first even when the form is also invalid. An offline page saves to the device and
+            // needs no connection.
+            if (!Offline && !ValidarInternet(msgComplementoErr, conMensaje: true))
             {
                 return;
             }

@@ -99,15 +99,15 @@ namespace CuentasClaras.ViewModels
                 // the property setters below can raise change notifications from a background
                 // thread.
                 List<Hogar> hogaresLoc = await App.LocalDb.GetHogaresAsync().ConfigureAwait(false);
-                HogaresLoc = hogaresLoc.OrderBy(x => x.Nombre).ToList();
 
-                // NumGastos is set on the same objects already assigned to HogaresLoc, so views
-                // bound to it see the counts only if Hogar raises its own change notification.
-                foreach (Hogar hogarLoc in HogaresLoc)
+                // NumGastos is set before the list is assigned to HogaresLoc, since Hogar does not
+                // announce its change, so the views bind the counts.
+                foreach (Hogar hogarLoc in hogaresLoc)
                 {
                     List<Gasto> gastos = await App.LocalDb.GetGastosHogarAsync(hogarLoc.Id).ConfigureAwait(false);
                     hogarLoc.NumGastos = gastos.Count;
                 }
+                HogaresLoc = hogaresLoc.OrderBy(x => x.Nombre).ToList();
             }
             catch (Exception ex)
             {

@@ -45,10 +45,10 @@ static class Flujo
     public static Resultado Ejecutar(BaseViewModel viewModel, ICommand comando, object parametro = null, params string[] eventos) =>
         Ejecutar(viewModel, () => comando.Execute(parametro), eventos);
 
-    /// <summary>Runs a page's handler (a button's Clicked) on the main thread.</summary>
-    public static Resultado Pulsar(Page pagina, string manejador, params string[] eventos) =>
-        Ejecutar((BaseViewModel)pagina.BindingContext, () => pagina.GetType()
-            .GetMethod(manejador, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pagina, [null, EventArgs.Empty]), eventos);
+    /// <summary>Runs a page's or view's handler (a button's Clicked) on the main thread.</summary>
+    public static Resultado Pulsar(Element elemento, string manejador, object remitente = null) =>
+        Ejecutar((BaseViewModel)elemento.BindingContext, () => elemento.GetType()
+            .GetMethod(manejador, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(elemento, [remitente, EventArgs.Empty]));
 
     public static Resultado Ejecutar(BaseViewModel viewModel, Action accion, params string[] eventos)
     {
