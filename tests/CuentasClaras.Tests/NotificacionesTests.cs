@@ -1,0 +1,123 @@
+using CuentasClaras.Models;
+using CuentasClaras.ModelsPages;
+using CuentasClaras.Pages;
+using CuentasClaras.Services;
+using CuentasClaras.ViewModels;
+
+namespace CuentasClaras.Tests;
+
+/// <summary>Jobs of invitations and notifications (NotificacionesPage), with two registered users.</summary>
+public class NotificacionesTests
+{
+    /// <summary>Ana makes a group and invites Beto from it; Beto is then the one signed in.</summary>
+    static (Usuario Ana, Usuario Beto, Hogar Hogar) AnaInvitaABeto(string idPlaceholder = null)
+    {
+        var beto = Flujo.Registrar("Beto");
+        var ana = Flujo.Registrar("Ana");
+        var hogar = Grupos.Crear("Casa");
+        if (idPlaceholder == null)
+        {
+            var vm = Grupos.AbrirHogar(hogar);
+            Flujo.Ejecutar(vm, vm.EnviarSolicitudCommand, beto.Email);
+        }
+        else
+        {
+            var vmHogar = Grupos.AbrirHogar(hogar);
+            Flujo.Ejecutar(vmHogar, vmHogar.AgregarUsuarioNoRegistradoCommand, idPlaceholder);
+            var conPedro = Grupos.Leer(hogar);
+            Grupos.Gasto(conPedro, "Mercado", 100, DateTime.Today, pagador: 1);
+            var vm = Grupos.AbrirDetalle(conPedro);
+            Flujo.Ejecutar(vm, vm.EnviarSolicitudCommand, Tuple.Create(beto.Email, conPedro.IdsUsuarios[1]));
+        }
+        App.UsuarioAutenticado = beto;
+        App.HogaresUsuarioAutenticado = [];
+        return (ana, beto, hogar);
+    }
+
+    static NotificacionesViewModel AbrirNotificaciones() =>
+        Flujo.VistaModelo<NotificacionesViewModel>(Entorno.Abrir(() => new NotificacionesPage()).CurrentPage);
+
+    [Fact]
+    public void Lista_InvitacionesYConfirmaciones_ConSusTextos()
+    {
+        var (ana, beto, hogar) = AnaInvitaABeto();
+        var conConfirmacion = CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result;
+        conConfirmacion.Confirmaciones.Add(new Confirmacion { Tipo = Confirmacion.TipoConfirmacion.SalidaHogar, IdHogar = "h", NombreHogar = "Finca", IdNuevoUsuario = "x", NombreNuevoUsuario = "Carla", EmailNuevoUsuario = "c@correo.example", Fecha = DateTime.UtcNow.AddDays(-1) });
+        CosmosDb.ActualizarItem(conConfirmacion, beto.Email).Wait();
+
+        var vm = AbrirNotificaciones();
+
+        Assert.Equal([TipoNotificacion.Solicitud, TipoNotificacion.Confirmacion], vm.Notificaciones.Select(n => n.Tipo));
+        Assert.Contains($"Tienes una invitación de Ana{Environment.NewLine} ({ana.Email})", vm.Notificaciones[0].Mensaje);
+        Assert.EndsWith("para pertenecer al grupo 'Casa'", vm.Notificaciones[0].Mensaje);
+        Assert.Equal($"Carla se ha dado de baja de tu grupo{Environment.NewLine}'Finca'", vm.Notificaciones[1].Mensaje);
+    }
+
+    [Fact]
+    public void AceptarInvitacion_UneAlGrupo_QuitaLaInvitacion_YConfirmaALosDemas()
+    {
+        var (ana, beto, hogar) = AnaInvitaABeto();
+        var vm = AbrirNotificaciones();
+
+        var resultado = Flujo.Ejecutar(vm, vm.ValidarHogarSolicitudAceptarCommand, vm.Notificaciones[0]);
+
+        Assert.Equal("Ahora haces parte del grupo 'Casa'", resultado.Aviso.Mensaje);
+        Assert.Equal([ana.Id, beto.Id], Grupos.Leer(hogar).IdsUsuarios);
+        Assert.Empty(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes);
+        Assert.Contains(App.HogaresUsuarioAutenticado, h => h.Id == hogar.Id);
+        Thread.Sleep(300);
+        var confirmacion = Assert.Single(CosmosDb.GetItemByPartitionKey<Usuario>(ana.Email).Result.Confirmaciones);
+        Assert.Equal(Confirmacion.TipoConfirmacion.AceptacionHogar, confirmacion.Tipo);
+        Assert.Equal("Beto", confirmacion.NombreNuevoUsuario);
+    }
+
+    [Fact]
+    public void AceptarInvitacionDeRegistro_TomaElLugarDelPlaceholderConSusMovimientos()
+    {
+        var (ana, beto, hogar) = AnaInvitaABeto("Pedro");
+        var pedro = Grupos.Leer(hogar).IdsUsuarios[1];
+        var vm = AbrirNotificaciones();
+
+        Flujo.Ejecutar(vm, vm.ValidarHogarSolicitudAceptarCommand, vm.Notificaciones[0]);
+
+        var despues = Grupos.Leer(hogar);
+        Assert.Equal([ana.Id, beto.Id], despues.IdsUsuarios);
+        Assert.Empty(despues.ReemplazosIdUsuarioEnProceso);
+        Assert.Equal(beto.Id, CosmosDb.GetGastosHogar(hogar.Id).Result[0].Pagos[1].IdUsuario);
+        Assert.DoesNotContain(pedro, despues.IdsUsuarios);
+    }
+
+    [Fact]
+    public void AceptarInvitacionDeGrupoBorrado_SeRechaza_YQuitaLaInvitacion()
+    {
+        var (_, beto, hogar) = AnaInvitaABeto();
+        var borrado = Grupos.Leer(hogar);
+        borrado.Borrado = true;
+        CosmosDb.ActualizarItem(borrado, hogar.Id).Wait();
+        var vm = AbrirNotificaciones();
+
+        var resultado = Flujo.Ejecutar(vm, vm.ValidarHogarSolicitudAceptarCommand, vm.Notificaciones[0]);
+
+        Assert.Equal("No puedes aceptar la invitación: El grupo fue borrado.", resultado.Aviso.Mensaje);
+        Assert.DoesNotContain(beto.Id, Grupos.Leer(hogar).IdsUsuarios);
+        Assert.Empty(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes);
+    }
+
+    [Fact]
+    public void RechazarInvitacionYDescartarConfirmacion_QuitanCadaUnaLaSuya()
+    {
+        var (_, beto, _) = AnaInvitaABeto();
+        var conConfirmacion = CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result;
+        conConfirmacion.Confirmaciones.Add(new Confirmacion { Tipo = Confirmacion.TipoConfirmacion.AceptacionHogar, IdHogar = "h", NombreHogar = "Finca", IdNuevoUsuario = "x", NombreNuevoUsuario = "Carla", EmailNuevoUsuario = "c@correo.example", Fecha = DateTime.UtcNow.AddDays(-1) });
+        CosmosDb.ActualizarItem(conConfirmacion, beto.Email).Wait();
+        var vm = AbrirNotificaciones();
+
+        Flujo.Ejecutar(vm, vm.BorrarNotificacionCommand, vm.Notificaciones.Single(n => n.Tipo == TipoNotificacion.Solicitud), "BorrarNotificacionCompletado");
+        var guardado = CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result;
+        Assert.Empty(guardado.Solicitudes);
+        Assert.Single(guardado.Confirmaciones);
+
+        Flujo.Ejecutar(vm, vm.BorrarNotificacionCommand, vm.Notificaciones.Single(), "BorrarNotificacionCompletado");
+        Assert.Empty(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Confirmaciones);
+    }
+}
