@@ -3,7 +3,8 @@
 # settings for them, runs the command it is given, and stops what it started.
 #   stubs/serve.sh COMMAND...
 # Their data live in $STUBS_DATA (default: .stubdata/ at the top of the checkout):
-# cosmosdb.json holds the documents, mails/ one .eml file a mail received.
+# cosmosdb.json holds the documents, mails/ one .eml file a mail received. COSMOS_SEED names
+# files of prepared documents (colon-separated) that the Cosmos DB stand-in puts in place at start.
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
 export STUBS_DATA="${STUBS_DATA:-$(dirname "$stubs")/.stubdata}"
@@ -31,7 +32,7 @@ cosmos_port=$(free_port)
 smtp_port=$(free_port)
 
 node "$stubs/cosmosdb/server.js" --port "$cosmos_port" --data "$STUBS_DATA/cosmosdb.json" \
-  --cert "$certs/cert.pem" --key "$certs/key.pem" > "$STUBS_DATA/cosmosdb.log" 2>&1 &
+  --cert "$certs/cert.pem" --key "$certs/key.pem" --seed "${COSMOS_SEED:-}" > "$STUBS_DATA/cosmosdb.log" 2>&1 &
 pids=($!)
 node "$stubs/smtp/server.js" --port "$smtp_port" --mails "$STUBS_DATA/mails" \
   --cert "$certs/cert.pem" --key "$certs/key.pem" > "$STUBS_DATA/smtp.log" 2>&1 &

@@ -78,7 +78,7 @@ namespace CuentasClaras.ViewModels
         public InicioViewModel()
         {
             //Parámetros calculados o predeterminados por el usuario
-            UsuarioEsAdministrador = App.UsuarioAutenticado.Email == "admin@correo.example";
+            UsuarioEsAdministrador = App.UsuarioAutenticado.Email == "administrador@cuentas.example";
             LabelNotificaciones = LabelNotificacionesNoTienes;
             NombreVersion = "Versión " + Microsoft.Maui.ApplicationModel.VersionTracking.CurrentVersion;
             NombreUsuario = App.UsuarioAutenticado.Nombre;

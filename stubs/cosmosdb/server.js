@@ -4,7 +4,7 @@
 // and keeps every document in a JSON file ({ "Usuarios": [...], "Hogares": [...], ... }).
 // Keys are not checked.
 //
-//   node server.js --port 8081 --data data.json --cert cert.pem --key key.pem
+//   node server.js --port 8081 --data data.json --cert cert.pem --key key.pem [--seed prepared.json]
 "use strict";
 const fs = require("fs");
 const https = require("https");
@@ -55,6 +55,21 @@ function partitionValue(coll, doc) {
 
 function sameValue(a, b) {
   return JSON.stringify(a === undefined ? null : a) === JSON.stringify(b === undefined ? null : b);
+}
+
+// Prepared documents (same shape as the data file) are put in place at start, as they are in the
+// file and keeping their _ts, so a test or a try can start on old data: --seed FILE[:FILE...]
+for (const file of (args.seed || "").split(":").filter((f) => f)) {
+  const seed = JSON.parse(fs.readFileSync(file, "utf8"));
+  for (const c of COLLECTIONS) {
+    for (const doc of seed[c.id] || []) {
+      const docs = documents[c.id];
+      const index = docs.findIndex((d) => d.id === doc.id && sameValue(partitionValue(c, d), partitionValue(c, doc)));
+      const prepared = { ...doc, _rid: index >= 0 ? docs[index]._rid : newRid(c), _etag: `"${crypto.randomUUID()}"`, _ts: doc._ts || now() };
+      if (index >= 0) docs[index] = prepared;
+      else docs.push(prepared);
+    }
+  }
 }
 
 function findCollection(name) {

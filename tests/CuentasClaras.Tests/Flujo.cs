@@ -100,6 +100,19 @@ static class Flujo
     public static string UltimoCodigo(string email) =>
         Regex.Match(Correos.Para(email).Last().Cuerpo, @"<b>(\d{6})</b>").Groups[1].Value;
 
+    /// <summary>Signs in through MainPage with the code mailed to the address, registering it first when new.</summary>
+    public static Usuario Ingresar(string nombre, string email)
+    {
+        if (Services.CosmosDb.GetItemByPartitionKey<Usuario>(email).Result == null)
+            return Registrar(nombre, email);
+        var navegacion = Entorno.Abrir(() => new MainPage(false, true, email));
+        var vm = VistaModelo<MainPageViewModel>(navegacion.CurrentPage);
+        Assert.True(Ejecutar(vm, vm.EnviarCodigoCommand, true, "EnviarCodigoCompletado").Ocurrio("EnviarCodigoCompletado"));
+        vm.CodigoActivacionDigitado = UltimoCodigo(email);
+        Assert.True(Ejecutar(vm, vm.ValidarCodigoCommand, null, "ValidarCodigoCompletado").Ocurrio("ValidarCodigoCompletado"));
+        return App.UsuarioAutenticado;
+    }
+
     /// <summary>Registers a new user through MainPage, as a person does, and leaves them signed in.</summary>
     public static Usuario Registrar(string nombre, string email = null)
     {
