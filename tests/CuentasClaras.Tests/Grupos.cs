@@ -18,6 +18,15 @@ static class Grupos
         return vm.Hogar;
     }
 
+    /// <summary>A group of the signed-in user with a member without account, Pedro, added from its page.</summary>
+    public static (Hogar Hogar, HogarViewModel Vm) CrearConPedro()
+    {
+        var hogar = Crear("Casa");
+        var vm = AbrirHogar(hogar);
+        Flujo.Ejecutar(vm, vm.AgregarUsuarioNoRegistradoCommand, "Pedro");
+        return (hogar, vm);
+    }
+
     /// <summary>Opens the group's page, which loads its movements and balance.</summary>
     public static HogarViewModel AbrirHogar(Hogar hogar) =>
         Flujo.VistaModelo<HogarViewModel>(Entorno.Abrir(() => new HogarPage(hogar)).CurrentPage);

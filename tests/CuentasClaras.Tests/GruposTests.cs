@@ -57,9 +57,7 @@ public class GruposTests
     public void PaginaDelGrupo_ListaLoMasRecientePrimero_ConBalance_YBusca()
     {
         var usuario = Flujo.Registrar("Carla");
-        var hogar = Grupos.Crear("Casa");
-        var vmHogar = Grupos.AbrirHogar(hogar);
-        Flujo.Ejecutar(vmHogar, vmHogar.AgregarUsuarioNoRegistradoCommand, "Pedro");
+        var (hogar, _) = Grupos.CrearConPedro();
         Grupos.Gasto(hogar, "Mercado", 30000, new DateTime(2026, 1, 5));
         Grupos.Gasto(hogar, "Luz", 10000, new DateTime(2026, 2, 1), pagador: 1);
 
@@ -104,9 +102,7 @@ public class GruposTests
     public void Integrantes_AgregarRenombrarBorrarSoloLecturaYPropiedad()
     {
         var ana = Flujo.Registrar("Ana");
-        var hogar = Grupos.Crear("Casa");
-        var vmHogar = Grupos.AbrirHogar(hogar);
-        Flujo.Ejecutar(vmHogar, vmHogar.AgregarUsuarioNoRegistradoCommand, "Pedro");
+        var (hogar, vmHogar) = Grupos.CrearConPedro();
         Grupos.Gasto(Grupos.Leer(hogar), "Mercado", 300, DateTime.Today, pagador: 1);
         Flujo.Ejecutar(vmHogar, vmHogar.AgregarUsuarioNoRegistradoCommand, "Rosa");
         var guardado = Grupos.Leer(hogar);
@@ -208,9 +204,7 @@ public class GruposTests
     public void DuplicarYCrearConBalance_CopianIntegrantesConSusPlaceholders()
     {
         var usuario = Flujo.Registrar("Fabio");
-        var hogar = Grupos.Crear("Casa");
-        var vm = Grupos.AbrirHogar(hogar);
-        Flujo.Ejecutar(vm, vm.AgregarUsuarioNoRegistradoCommand, "Pedro");
+        var (hogar, vm) = Grupos.CrearConPedro();
         Grupos.Gasto(Grupos.Leer(hogar), "Mercado", 30000, new DateTime(2026, 3, 1));
         Flujo.Ejecutar(vm, vm.RefrescarPaginaCommand, null, "RefrescarListaCompletado");
 

@@ -15,9 +15,7 @@ public class MovimientosTests
     static (Hogar Hogar, NavigationPage Navegacion) GrupoConDos()
     {
         Flujo.Registrar("Ana");
-        var hogar = Grupos.Crear("Casa");
-        var vm = Grupos.AbrirHogar(hogar);
-        Flujo.Ejecutar(vm, vm.AgregarUsuarioNoRegistradoCommand, "Pedro");
+        var (hogar, _) = Grupos.CrearConPedro();
         return (hogar, Entorno.Abrir(() => new HogarPage(hogar)));
     }
 

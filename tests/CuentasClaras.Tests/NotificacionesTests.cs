@@ -9,29 +9,38 @@ namespace CuentasClaras.Tests;
 /// <summary>Jobs of invitations and notifications (NotificacionesPage), with two registered users.</summary>
 public class NotificacionesTests
 {
-    /// <summary>Ana makes a group and invites Beto from it; Beto is then the one signed in.</summary>
-    static (Usuario Ana, Usuario Beto, Hogar Hogar) AnaInvitaABeto(string idPlaceholder = null)
+    /// <summary>
+    /// Ana makes a group and invites Beto from it, or, with a placeholder, invites Beto to take
+    /// over Pedro, a member without account who has a movement; Beto is then the one signed in.
+    /// </summary>
+    static (Usuario Ana, Usuario Beto, Hogar Hogar) AnaInvitaABeto(bool aOcuparPlaceholder = false)
     {
         var beto = Flujo.Registrar("Beto");
         var ana = Flujo.Registrar("Ana");
-        var hogar = Grupos.Crear("Casa");
-        if (idPlaceholder == null)
+        if (!aOcuparPlaceholder)
         {
+            var hogar = Grupos.Crear("Casa");
             var vm = Grupos.AbrirHogar(hogar);
             Flujo.Ejecutar(vm, vm.EnviarSolicitudCommand, beto.Email);
         }
         else
         {
-            var vmHogar = Grupos.AbrirHogar(hogar);
-            Flujo.Ejecutar(vmHogar, vmHogar.AgregarUsuarioNoRegistradoCommand, idPlaceholder);
-            var conPedro = Grupos.Leer(hogar);
+            var conPedro = Grupos.Leer(Grupos.CrearConPedro().Hogar);
             Grupos.Gasto(conPedro, "Mercado", 100, DateTime.Today, pagador: 1);
             var vm = Grupos.AbrirDetalle(conPedro);
             Flujo.Ejecutar(vm, vm.EnviarSolicitudCommand, Tuple.Create(beto.Email, conPedro.IdsUsuarios[1]));
         }
+        var invitacion = Assert.Single(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes);
         App.UsuarioAutenticado = beto;
         App.HogaresUsuarioAutenticado = [];
-        return (ana, beto, hogar);
+        return (ana, beto, Grupos.Leer(new Hogar { Id = invitacion.IdHogar }));
+    }
+
+    static void AgregarConfirmacion(Usuario usuario, Confirmacion.TipoConfirmacion tipo)
+    {
+        var guardado = CosmosDb.GetItemByPartitionKey<Usuario>(usuario.Email).Result;
+        guardado.Confirmaciones.Add(new Confirmacion { Tipo = tipo, IdHogar = "h", NombreHogar = "Finca", IdNuevoUsuario = "x", NombreNuevoUsuario = "Carla", EmailNuevoUsuario = "c@correo.example", Fecha = DateTime.UtcNow.AddDays(-1) });
+        CosmosDb.ActualizarItem(guardado, usuario.Email).Wait();
     }
 
     static NotificacionesViewModel AbrirNotificaciones() =>
@@ -41,9 +50,7 @@ public class NotificacionesTests
     public void Lista_InvitacionesYConfirmaciones_ConSusTextos()
     {
         var (ana, beto, hogar) = AnaInvitaABeto();
-        var conConfirmacion = CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result;
-        conConfirmacion.Confirmaciones.Add(new Confirmacion { Tipo = Confirmacion.TipoConfirmacion.SalidaHogar, IdHogar = "h", NombreHogar = "Finca", IdNuevoUsuario = "x", NombreNuevoUsuario = "Carla", EmailNuevoUsuario = "c@correo.example", Fecha = DateTime.UtcNow.AddDays(-1) });
-        CosmosDb.ActualizarItem(conConfirmacion, beto.Email).Wait();
+        AgregarConfirmacion(beto, Confirmacion.TipoConfirmacion.SalidaHogar);
 
         var vm = AbrirNotificaciones();
 
@@ -74,7 +81,7 @@ public class NotificacionesTests
     [Fact]
     public void AceptarInvitacionDeRegistro_TomaElLugarDelPlaceholderConSusMovimientos()
     {
-        var (ana, beto, hogar) = AnaInvitaABeto("Pedro");
+        var (ana, beto, hogar) = AnaInvitaABeto(aOcuparPlaceholder: true);
         var pedro = Grupos.Leer(hogar).IdsUsuarios[1];
         var vm = AbrirNotificaciones();
 
@@ -107,9 +114,7 @@ public class NotificacionesTests
     public void RechazarInvitacionYDescartarConfirmacion_QuitanCadaUnaLaSuya()
     {
         var (_, beto, _) = AnaInvitaABeto();
-        var conConfirmacion = CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result;
-        conConfirmacion.Confirmaciones.Add(new Confirmacion { Tipo = Confirmacion.TipoConfirmacion.AceptacionHogar, IdHogar = "h", NombreHogar = "Finca", IdNuevoUsuario = "x", NombreNuevoUsuario = "Carla", EmailNuevoUsuario = "c@correo.example", Fecha = DateTime.UtcNow.AddDays(-1) });
-        CosmosDb.ActualizarItem(conConfirmacion, beto.Email).Wait();
+        AgregarConfirmacion(beto, Confirmacion.TipoConfirmacion.AceptacionHogar);
         var vm = AbrirNotificaciones();
 
         Flujo.Ejecutar(vm, vm.BorrarNotificacionCommand, vm.Notificaciones.Single(n => n.Tipo == TipoNotificacion.Solicitud), "BorrarNotificacionCompletado");
