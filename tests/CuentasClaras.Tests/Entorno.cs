@@ -22,13 +22,11 @@ static class Entorno
 
     public static Window Preparar() => Ventana.Value;
 
-    /// <summary>Sets the current version for Android as the administrator's screen does.</summary>
+    /// <summary>Sets the current version for Android through the administrator's command.</summary>
     public static void FijarVersion(string valor)
     {
-        var parametro = Services.CosmosDb.GetItemByPartitionKey<Models.ParametroApp>("VersionAndroid").Result
-            ?? new Models.ParametroApp { Codigo = "VersionAndroid", Valor = valor };
-        parametro.Valor = valor;
-        Services.CosmosDb.UpsertItem(parametro, "VersionAndroid").Wait();
+        var administrador = new ViewModels.AdministradorViewModel();
+        Flujo.Ejecutar(administrador, administrador.CambiarVersionCommand, new ClasesAux.CambiarVersionParametros { Plataforma = "Android", Valor = valor });
     }
 
     /// <summary>A navigation page holding the page, not shown yet.</summary>

@@ -101,29 +101,23 @@ static class Flujo
         Regex.Match(Correos.Para(email).Last().Cuerpo, @"<b>(\d{6})</b>").Groups[1].Value;
 
     /// <summary>Signs in through MainPage with the code mailed to the address, registering it first when new.</summary>
-    public static Usuario Ingresar(string nombre, string email)
-    {
-        if (Services.CosmosDb.GetItemByPartitionKey<Usuario>(email).Result == null)
-            return Registrar(nombre, email);
-        var navegacion = Entorno.Abrir(() => new MainPage(false, true, email));
-        var vm = VistaModelo<MainPageViewModel>(navegacion.CurrentPage);
-        Assert.True(Ejecutar(vm, vm.EnviarCodigoCommand, true, "EnviarCodigoCompletado").Ocurrio("EnviarCodigoCompletado"));
-        vm.CodigoActivacionDigitado = UltimoCodigo(email);
-        Assert.True(Ejecutar(vm, vm.ValidarCodigoCommand, null, "ValidarCodigoCompletado").Ocurrio("ValidarCodigoCompletado"));
-        return App.UsuarioAutenticado;
-    }
+    public static Usuario Ingresar(string nombre, string email) =>
+        Services.CosmosDb.GetItemByPartitionKey<Usuario>(email).Result == null ? Registrar(nombre, email) : ConCodigo(true, email);
 
     /// <summary>Registers a new user through MainPage, as a person does, and leaves them signed in.</summary>
-    public static Usuario Registrar(string nombre, string email = null)
+    public static Usuario Registrar(string nombre, string email = null) =>
+        ConCodigo(false, email ?? $"{nombre.ToLowerInvariant()}-{Guid.NewGuid():N}@correo.example", nombre);
+
+    /// <summary>"Send code" on MainPage, then the code from the mail, as a person signs in or registers.</summary>
+    static Usuario ConCodigo(bool iniciarSesion, string email, string nombre = null)
     {
         Entorno.Preparar();
         Plataforma.Dispositivo.SinRed = false;
-        email ??= $"{nombre.ToLowerInvariant()}-{Guid.NewGuid():N}@correo.example";
         var navegacion = Entorno.Abrir(() => new MainPage(false, true));
         var vm = VistaModelo<MainPageViewModel>(navegacion.CurrentPage);
+        (iniciarSesion ? vm.Usuario : vm.UsuarioNuevo).Email = email;
         vm.UsuarioNuevo.Nombre = nombre;
-        vm.UsuarioNuevo.Email = email;
-        Assert.True(Ejecutar(vm, vm.EnviarCodigoCommand, false, "EnviarCodigoCompletado").Ocurrio("EnviarCodigoCompletado"));
+        Assert.True(Ejecutar(vm, vm.EnviarCodigoCommand, iniciarSesion, "EnviarCodigoCompletado").Ocurrio("EnviarCodigoCompletado"));
         vm.CodigoActivacionDigitado = UltimoCodigo(email);
         var resultado = Ejecutar(vm, vm.ValidarCodigoCommand, null, "ValidarCodigoCompletado");
         Assert.True(resultado.Ocurrio("ValidarCodigoCompletado"), string.Join("; ", resultado.Avisos.Select(a => a.Mensaje)));
