@@ -1,7 +1,8 @@
 // Plain stand-in for what a phone's MAUI platform supplies to the app: a main thread and its
-// dispatcher, secure storage kept in a file, connectivity with a switch to no
-// network, device info (Android), named font sizes, version tracking, a browser that records what it was asked to
-// open, and a clipboard in memory. The app itself does not reference it; the example and the tests do.
+// dispatcher, secure storage kept in a file, connectivity with a switch to no network, device
+// info (Android), named font sizes, version tracking, a browser that records what it was asked
+// to open, and a clipboard in memory. The app itself does not reference it; the example and the
+// tests do.
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.Devices;
