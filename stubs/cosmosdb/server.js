@@ -57,6 +57,11 @@ function sameValue(a, b) {
   return JSON.stringify(a === undefined ? null : a) === JSON.stringify(b === undefined ? null : b);
 }
 
+// Position of the document with this id in this partition, -1 when there is none.
+function indexOfDoc(coll, id, partition) {
+  return documents[coll.id].findIndex((d) => d.id === id && sameValue(partitionValue(coll, d), partition));
+}
+
 // Prepared documents (same shape as the data file) are put in place at start, as they are in the
 // file and keeping their _ts, so a test or a try can start on old data: --seed FILE[:FILE...]
 for (const file of (args.seed || "").split(":").filter((f) => f)) {
@@ -64,8 +69,9 @@ for (const file of (args.seed || "").split(":").filter((f) => f)) {
   for (const c of COLLECTIONS) {
     for (const doc of seed[c.id] || []) {
       const docs = documents[c.id];
-      const index = docs.findIndex((d) => d.id === doc.id && sameValue(partitionValue(c, d), partitionValue(c, doc)));
-      const prepared = { ...doc, _rid: index >= 0 ? docs[index]._rid : newRid(c), _etag: `"${crypto.randomUUID()}"`, _ts: doc._ts || now() };
+      const index = indexOfDoc(c, doc.id, partitionValue(c, doc));
+      const prepared = stamp(c, { ...doc }, docs[index]);
+      prepared._ts = doc._ts || prepared._ts;
       if (index >= 0) docs[index] = prepared;
       else docs.push(prepared);
     }
@@ -222,7 +228,7 @@ function handleDocs(req, res, coll, id, body) {
     if (pk.given && !sameValue(partitionValue(coll, doc), pk.value)) {
       return error(res, 400, "BadRequest", "PartitionKey extracted from document doesn't match the one specified in the header.");
     }
-    const existing = docs.findIndex((d) => d.id === doc.id && sameValue(partitionValue(coll, d), partitionValue(coll, doc)));
+    const existing = indexOfDoc(coll, doc.id, partitionValue(coll, doc));
     const upsert = String(req.headers["x-ms-documentdb-is-upsert"]).toLowerCase() === "true";
     if (existing >= 0 && !upsert) return error(res, 409, "Conflict", "Entity with the specified id already exists in the system.");
     stamp(coll, doc, docs[existing]);
