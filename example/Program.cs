@@ -3,16 +3,12 @@
 // and prints where the app landed.
 using CuentasClaras;
 using CuentasClaras.ViewModels;
-using Microsoft.Extensions.DependencyInjection;
 
 Plataforma.Dispositivo.Install(typeof(App).Assembly);
 
 var (navegacion, mainPage, viewModel) = await Plataforma.Dispositivo.EnHiloPrincipal(() =>
 {
-    var mauiApp = MauiProgram.CreateMauiApp();
-    var app = mauiApp.Services.GetRequiredService<IApplication>();
-    var window = (Window)app.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
-
+    var window = Plataforma.Dispositivo.CrearVentana(MauiProgram.CreateMauiApp());
     var navegacion = (NavigationPage)window.Page!;
     var mainPage = (MainPage)navegacion.CurrentPage;
     var viewModel = (MainPageViewModel)mainPage.BindingContext;

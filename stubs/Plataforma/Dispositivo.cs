@@ -5,6 +5,7 @@
 // tests do.
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Devices;
 
 namespace Plataforma;
@@ -33,6 +34,10 @@ public static class Dispositivo
         Establecer(typeof(Browser), "SetDefault", Navegador);
         Establecer(typeof(Clipboard), "SetDefault", Portapapeles);
     }
+
+    /// <summary>As the platform starts the built app: it creates the app's window with its first page.</summary>
+    public static Window CrearVentana(MauiApp mauiApp) =>
+        (Window)mauiApp.Services.GetRequiredService<IApplication>().CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
 
     static void Establecer(Type tipo, string metodo, params object[] args) =>
         tipo.GetMethod(metodo, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, args);

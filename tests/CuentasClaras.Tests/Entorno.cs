@@ -1,5 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-
 namespace CuentasClaras.Tests;
 
 /// <summary>
@@ -12,12 +10,7 @@ static class Entorno
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("cuentasclaras").FullName);
         Plataforma.Dispositivo.Install(typeof(App).Assembly);
-        return EnHiloPrincipal(() =>
-        {
-            var mauiApp = MauiProgram.CreateMauiApp();
-            var app = mauiApp.Services.GetRequiredService<IApplication>();
-            return (Window)app.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
-        });
+        return EnHiloPrincipal(() => Plataforma.Dispositivo.CrearVentana(MauiProgram.CreateMauiApp()));
     });
 
     public static Window Preparar() => Ventana.Value;

@@ -7,12 +7,12 @@ using CuentasClaras.ViewModels;
 
 namespace CuentasClaras.Tests;
 
-/// <summary>What a command raised: the view model's named events (with their arguments) and its messages.</summary>
+/// <summary>What a command raised: the view model's named events and its messages.</summary>
 class Resultado
 {
-    public List<(string Evento, object Args)> Eventos { get; } = [];
+    public List<string> Eventos { get; } = [];
     public List<FinalizadoGeneralEventArgs> Avisos { get; } = [];
-    public bool Ocurrio(string evento) => Eventos.Any(e => e.Evento == evento);
+    public bool Ocurrio(string evento) => Eventos.Contains(evento);
     public FinalizadoGeneralEventArgs Aviso => Assert.Single(Avisos);
 }
 
@@ -25,9 +25,9 @@ static class Flujo
 {
     class Escucha(Resultado resultado, SemaphoreSlim senal)
     {
-        public void Evento<T>(string nombre, T args)
+        public void Evento(string nombre)
         {
-            lock (resultado) resultado.Eventos.Add((nombre, args!));
+            lock (resultado) resultado.Eventos.Add(nombre);
             senal.Release();
         }
         public void Aviso(object sender, FinalizadoGeneralEventArgs e)
@@ -39,7 +39,7 @@ static class Flujo
 
     class Adaptador<T>(Escucha escucha, string nombre)
     {
-        public void Manejar(object sender, T args) => escucha.Evento(nombre, args);
+        public void Manejar(object sender, T args) => escucha.Evento(nombre);
     }
 
     public static Resultado Ejecutar(BaseViewModel viewModel, ICommand comando, object parametro = null, params string[] eventos) =>
