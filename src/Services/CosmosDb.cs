@@ -432,7 +432,7 @@ namespace CuentasClaras.Services
         /// Members whose Email equals the group id are the group's own placeholder members. Each
         /// one gets a new placeholder Usuario with the same name in the new group, whose id is its
         /// Email and partition key. Other members keep their ids. IdsUsuarios therefore keeps one
-        /// entry per member found, in query order.
+        /// entry per member found, in the current group's order, matching its NombresUsuarios.
         /// </summary>
         public static async Task<ClasesAux.ValidacionHogar> CrearDuplicadoHogarSinMovimientos(Hogar hogarActual, string nombreNuevoHogar)
         {
@@ -451,7 +451,7 @@ namespace CuentasClaras.Services
                 NombresUsuarios = new List<string>(hogarActual.NombresUsuarios)
             };
 
-            foreach (var usuario in usuariosAuxMadre)
+            foreach (var usuario in usuariosAuxMadre.OrderBy(x => hogarActual.IdsUsuarios.IndexOf(x.Id)))
             {
                 if(usuario.Email == hogarActual.Id)
                 {
@@ -531,6 +531,14 @@ namespace CuentasClaras.Services
             // The balance movement is dated at the latest expense date.
             var gastoBalancear = CosmosDb.GetGastoBalancear(validacionDuplicado.Hogar.Id, gastos,
                 ConstApp.NombreMovimientoBalanceInicial, gastos.Max(x => x.Fecha));
+            // Position i of the new group's IdsUsuarios is the copy of position i of the current
+            // group's, so each entry is pointed at the new group's member.
+            foreach (var distribucion in gastoBalancear.Pagos.Concat(gastoBalancear.Beneficios))
+            {
+                int i = hogarActual.IdsUsuarios.IndexOf(distribucion.IdUsuario);
+                if (i >= 0)
+                    distribucion.IdUsuario = validacionDuplicado.Hogar.IdsUsuarios[i];
+            }
             try
             {
                 var resp = await CosmosDb.AgregarItem(gastoBalancear, validacionDuplicado.Hogar.Id).ConfigureAwait(false);

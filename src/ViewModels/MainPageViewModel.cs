@@ -475,9 +475,9 @@ namespace CuentasClaras.ViewModels
                 try
                 {
                     Parametro paramPaginaInicial = await App.LocalDb.GetParamByLlave(Parametro.LlaveParam.PageSesion);
-                    // PaginaSesion is left empty when the stored page is MainPage. The view then
-                    // stays on the default start page.
-                    if (paramPaginaInicial.Valor != typeof(MainPage).FullName)
+                    // PaginaSesion is left empty when the stored page is InicioPage, which the view
+                    // always inserts as the root of the stack.
+                    if (paramPaginaInicial.Valor != typeof(InicioPage).FullName)
                     {
                         PaginaSesion = paramPaginaInicial.Valor;
                         if (paramPaginaInicial.Valor == typeof(HogarPage).FullName)

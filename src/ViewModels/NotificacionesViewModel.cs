@@ -259,9 +259,9 @@ namespace CuentasClaras.ViewModels
                     return;
                 }
 
-                // The entry is removed from Notificaciones without a rebuild, so the IndiceEnLista
-                // values of the remaining entries are left as they were.
-                Notificaciones.Remove(notificacionNombreUsuarioDiferente.Notificacion);
+                // The request is already gone from the user's list, so the list is rebuilt and the
+                // IndiceEnLista values of the remaining entries match it.
+                RecalcularNotificaciones();
 
                 if (validacion.Validado)
                 {

@@ -203,14 +203,23 @@ public class GruposTests
     [Fact]
     public void DuplicarYCrearConBalance_CopianIntegrantesConSusPlaceholders()
     {
+        // Marta has an account from before Fabio's and joins his group after Pedro.
+        var marta = Flujo.Registrar("Marta");
         var usuario = Flujo.Registrar("Fabio");
-        var (hogar, vm) = Grupos.CrearConPedro();
-        Grupos.Gasto(Grupos.Leer(hogar), "Mercado", 30000, new DateTime(2026, 3, 1));
+        var hogar = Grupos.Leer(Grupos.CrearConPedro().Hogar);
+        hogar.IdsUsuarios.Add(marta.Id);
+        hogar.NombresUsuarios.Add("Marta");
+        hogar = CosmosDb.ActualizarItem(hogar, hogar.Id).Result;
+        App.ActualizarHogar_HogaresUsuarioAutenticado(hogar);
+        var gastos = new List<Gasto> { Grupos.Gasto(hogar, "Mercado", 30000, new DateTime(2026, 3, 1), pagador: 1) };
+        var vm = Grupos.AbrirHogar(hogar);
         Flujo.Ejecutar(vm, vm.RefrescarPaginaCommand, null, "RefrescarListaCompletado");
 
         Assert.Equal(FinalizadoGeneralEventArgs.TiposFinalizado.Ok, Flujo.Ejecutar(vm, vm.DuplicarCommand).Aviso.TipoFinalizado);
         var copia = CosmosDb.GetHogaresUsuario(usuario.Id).Result.Single(h => h.Nombre == "Casa - Copia");
-        Assert.Equal(copia.Id, CosmosDb.GetItem<Usuario>(copia.IdsUsuarios[1], copia.Id).Result.Email);
+        var integrantes = CosmosDb.GetItemsByIds<Usuario>(copia.IdsUsuarios).Result;
+        Assert.Equal(copia.NombresUsuarios, copia.IdsUsuarios.Select(id => integrantes.Single(u => u.Id == id).Nombre));
+        Assert.Equal(copia.Id, integrantes.Single(u => u.Nombre == "Pedro").Email);
         Assert.Empty(CosmosDb.GetGastosHogar(copia.Id).Result);
 
         Assert.Equal(FinalizadoGeneralEventArgs.TiposFinalizado.Ok, Flujo.Ejecutar(vm, vm.CrearHogarBalanceCommand).Aviso.TipoFinalizado);
@@ -220,9 +229,12 @@ public class GruposTests
         var nuevo = CosmosDb.GetHogaresUsuario(usuario.Id).Result.Single(h => h.Nombre == "Casa");
         var balance = Assert.Single(CosmosDb.GetGastosHogar(nuevo.Id).Result);
         Assert.Equal(ConstApp.NombreMovimientoBalanceInicial, balance.Descripcion);
-        Assert.Equal(15000, balance.Valor);
-        Assert.Equal([15000d, 0d], balance.Pagos.Select(p => p.ValorUsuario));
-        Assert.Equal(nuevo.IdsUsuarios, balance.Pagos.Select(p => p.IdUsuario).Take(1).Concat(nuevo.IdsUsuarios.Skip(1)));
+        Assert.Equal(20000, balance.Valor);
+        Assert.All(balance.Pagos.Concat(balance.Beneficios), d => Assert.Contains(d.IdUsuario, nuevo.IdsUsuarios));
+        var antes = Utils.CalcularBalanceGastos(gastos, false);
+        var despues = Utils.CalcularBalanceGastos([balance], false);
+        Assert.Equal(anterior.IdsUsuarios.Select(id => antes.Single(b => b.Id == id).Valor),
+            nuevo.IdsUsuarios.Select(id => despues.Single(b => b.Id == id).Valor));
     }
 
     [Fact]

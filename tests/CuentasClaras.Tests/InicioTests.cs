@@ -131,6 +131,11 @@ public class InicioTests
         Assert.Equal(usuario.Id, App.UsuarioAutenticado.Id);
         Assert.Equal(["InicioPage", "ListaHogaresPage", "HogarPage"], Entorno.Pila(navegacion));
         Assert.Equal(hogar.Id, Flujo.VistaModelo<HogarViewModel>(navegacion.CurrentPage).Hogar.Id);
+
+        App.LocalDb.SaveParamAsync(Parametro.LlaveParam.PageSesion, typeof(InicioPage).FullName).Wait();
+        (navegacion, pagina, vm) = AbrirMainPage(false, false);
+        ValidarSesion(navegacion, vm);
+        Assert.Equal(["InicioPage"], Entorno.Pila(navegacion));
     }
 
     [Fact]

@@ -97,17 +97,28 @@ public class NotificacionesTests
     [Fact]
     public void AceptarInvitacionDeGrupoBorrado_SeRechaza_YQuitaLaInvitacion()
     {
-        var (_, beto, hogar) = AnaInvitaABeto();
+        var (ana, beto, hogar) = AnaInvitaABeto();
+        App.UsuarioAutenticado = ana;
+        foreach (var nombre in new[] { "Trastero", "Desván" })
+        {
+            var vmHogar = Grupos.AbrirHogar(Grupos.Crear(nombre));
+            Flujo.Ejecutar(vmHogar, vmHogar.EnviarSolicitudCommand, beto.Email);
+        }
+        App.UsuarioAutenticado = beto;
         var borrado = Grupos.Leer(hogar);
         borrado.Borrado = true;
         CosmosDb.ActualizarItem(borrado, hogar.Id).Wait();
         var vm = AbrirNotificaciones();
 
-        var resultado = Flujo.Ejecutar(vm, vm.ValidarHogarSolicitudAceptarCommand, vm.Notificaciones[0]);
+        var resultado = Flujo.Ejecutar(vm, vm.ValidarHogarSolicitudAceptarCommand, vm.Notificaciones.Single(n => n.Mensaje.EndsWith("'Casa'")));
 
         Assert.Equal("No puedes aceptar la invitación: El grupo fue borrado.", resultado.Aviso.Mensaje);
         Assert.DoesNotContain(beto.Id, Grupos.Leer(hogar).IdsUsuarios);
-        Assert.Empty(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes);
+        Assert.Equal(["Trastero", "Desván"], CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes.Select(x => x.NombreHogar));
+
+        // The list's later entries still point at their own invitations.
+        Flujo.Ejecutar(vm, vm.BorrarNotificacionCommand, vm.Notificaciones.Single(n => n.Mensaje.EndsWith("'Trastero'")), "BorrarNotificacionCompletado");
+        Assert.Equal(["Desván"], CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes.Select(x => x.NombreHogar));
     }
 
     [Fact]
