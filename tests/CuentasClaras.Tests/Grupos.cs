@@ -46,5 +46,14 @@ static class Grupos
         return CosmosDb.AgregarItem(gasto, hogar.Id).Result;
     }
 
+    /// <summary>A registered user joins the stored group, as an accepted invitation leaves it.</summary>
+    public static Hogar Unir(Hogar hogar, Usuario usuario)
+    {
+        var actual = Leer(hogar);
+        actual.IdsUsuarios.Add(usuario.Id);
+        actual.NombresUsuarios.Add(usuario.Nombre);
+        return CosmosDb.ActualizarItem(actual, hogar.Id).Result;
+    }
+
     public static Hogar Leer(Hogar hogar) => CosmosDb.GetItem<Hogar>(hogar.Id, hogar.Id).Result;
 }

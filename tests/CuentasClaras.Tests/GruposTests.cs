@@ -120,10 +120,7 @@ public class GruposTests
         Assert.DoesNotContain(rosa, Grupos.Leer(hogar).IdsUsuarios);
 
         var beto = Flujo.Registrar("Beto");
-        var conBeto = Grupos.Leer(hogar);
-        conBeto.IdsUsuarios.Add(beto.Id);
-        conBeto.NombresUsuarios.Add("Beto");
-        conBeto = CosmosDb.ActualizarItem(conBeto, hogar.Id).Result;
+        var conBeto = Grupos.Unir(hogar, beto);
         App.UsuarioAutenticado = ana;
         App.HogaresUsuarioAutenticado = [conBeto];
         vm = Grupos.AbrirDetalle(conBeto);
@@ -206,10 +203,7 @@ public class GruposTests
         // Marta has an account from before Fabio's and joins his group after Pedro.
         var marta = Flujo.Registrar("Marta");
         var usuario = Flujo.Registrar("Fabio");
-        var hogar = Grupos.Leer(Grupos.CrearConPedro().Hogar);
-        hogar.IdsUsuarios.Add(marta.Id);
-        hogar.NombresUsuarios.Add("Marta");
-        hogar = CosmosDb.ActualizarItem(hogar, hogar.Id).Result;
+        var hogar = Grupos.Unir(Grupos.CrearConPedro().Hogar, marta);
         App.ActualizarHogar_HogaresUsuarioAutenticado(hogar);
         var gastos = new List<Gasto> { Grupos.Gasto(hogar, "Mercado", 30000, new DateTime(2026, 3, 1), pagador: 1) };
         var vm = Grupos.AbrirHogar(hogar);
@@ -242,10 +236,7 @@ public class GruposTests
     {
         var beto = Flujo.Registrar("Beto");
         var ana = Flujo.Registrar("Ana");
-        var hogar = Grupos.Crear("Casa");
-        hogar.IdsUsuarios.Add(beto.Id);
-        hogar.NombresUsuarios.Add("Beto");
-        hogar = CosmosDb.ActualizarItem(hogar, hogar.Id).Result;
+        var hogar = Grupos.Unir(Grupos.Crear("Casa"), beto);
         App.ActualizarHogar_HogaresUsuarioAutenticado(hogar);
         var gasto = Grupos.Gasto(hogar, "Mercado", 1000, DateTime.Today);
 

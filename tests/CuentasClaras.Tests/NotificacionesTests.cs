@@ -18,11 +18,7 @@ public class NotificacionesTests
         var beto = Flujo.Registrar("Beto");
         var ana = Flujo.Registrar("Ana");
         if (!aOcuparPlaceholder)
-        {
-            var hogar = Grupos.Crear("Casa");
-            var vm = Grupos.AbrirHogar(hogar);
-            Flujo.Ejecutar(vm, vm.EnviarSolicitudCommand, beto.Email);
-        }
+            Invitar("Casa", beto);
         else
         {
             var conPedro = Grupos.Leer(Grupos.CrearConPedro().Hogar);
@@ -34,6 +30,13 @@ public class NotificacionesTests
         App.UsuarioAutenticado = beto;
         App.HogaresUsuarioAutenticado = [];
         return (ana, beto, Grupos.Leer(new Hogar { Id = invitacion.IdHogar }));
+    }
+
+    /// <summary>The signed-in user makes the group and invites the user from its page.</summary>
+    static void Invitar(string nombreGrupo, Usuario invitado)
+    {
+        var vm = Grupos.AbrirHogar(Grupos.Crear(nombreGrupo));
+        Flujo.Ejecutar(vm, vm.EnviarSolicitudCommand, invitado.Email);
     }
 
     static void AgregarConfirmacion(Usuario usuario, Confirmacion.TipoConfirmacion tipo)
@@ -99,11 +102,8 @@ public class NotificacionesTests
     {
         var (ana, beto, hogar) = AnaInvitaABeto();
         App.UsuarioAutenticado = ana;
-        foreach (var nombre in new[] { "Trastero", "Desván" })
-        {
-            var vmHogar = Grupos.AbrirHogar(Grupos.Crear(nombre));
-            Flujo.Ejecutar(vmHogar, vmHogar.EnviarSolicitudCommand, beto.Email);
-        }
+        Invitar("Trastero", beto);
+        Invitar("Desván", beto);
         App.UsuarioAutenticado = beto;
         var borrado = Grupos.Leer(hogar);
         borrado.Borrado = true;
