@@ -14,9 +14,9 @@ namespace CuentasClaras.Converters
 		}
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			string valueString = value.ToString();
-			// Drops the first character, the sign added by Convert. An empty string throws.
-			valueString = valueString[1..valueString.Length];
+			string valueString = value?.ToString() ?? string.Empty;
+			// Drops the first character, the sign added by Convert. An empty string stays empty.
+			valueString = valueString.Length > 0 ? valueString[1..valueString.Length] : valueString;
 			valueString = NonDigitRegex().Replace(valueString ?? string.Empty, "");
 
 			if (valueString.Length <= 0)

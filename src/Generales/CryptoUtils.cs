@@ -8,8 +8,8 @@ namespace CuentasClaras.Generales;
 
 internal class CryptoUtils
 {
+    // The process key takes a fresh IV for every value, written before its ciphertext.
     static byte[] Key = Utils.GenerateRandomBytes(32);
-    static byte[] IV = Utils.GenerateRandomBytes(16);
 
     static byte[] KeyFixed = Encoding.UTF8.GetBytes("PLACEHOLDER_KEY_32_BYTES_0000000");
     static byte[] IVFixed = Encoding.UTF8.GetBytes("PLACEHOLDER_IV16");
@@ -19,12 +19,14 @@ internal class CryptoUtils
         using(Aes aesAlg = Aes.Create())
         {
             aesAlg.Key = keyFixed ? KeyFixed : Key;
-            aesAlg.IV = keyFixed ? IVFixed : IV;
+            aesAlg.IV = keyFixed ? IVFixed : Utils.GenerateRandomBytes(16);
 
             var encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
 
             using (var msEncrypt = new MemoryStream())
             {
+                if (!keyFixed)
+                    msEncrypt.Write(aesAlg.IV);
                 using(var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                 using(var swEncrypt = new StreamWriter(csEncrypt))
                 {
@@ -46,12 +48,13 @@ internal class CryptoUtils
         {
             using (Aes aesAlg = Aes.Create())
             {
+                byte[] datos = Convert.FromBase64String(cipherText);
                 aesAlg.Key = keyFixed ? KeyFixed : Key;
-                aesAlg.IV = keyFixed ? IVFixed : IV;
+                aesAlg.IV = keyFixed ? IVFixed : datos[..16];
 
                 var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
 
-                using (var msDecrypt = new MemoryStream(Convert.FromBase64String(cipherText)))
+                using (var msDecrypt = new MemoryStream(datos, keyFixed ? 0 : 16, datos.Length - (keyFixed ? 0 : 16)))
                 using(var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                 using(var srDecrypt = new StreamReader(csDecrypt))
                 {
@@ -65,4 +68,13 @@ internal class CryptoUtils
         }
     }
 
+    /// <summary>
+    /// A one-way value: a random salt and the PBKDF2 (SHA-256) hash of the text, both in base64.
+    /// </summary>
+    public static string HashString(string plainText)
+    {
+        byte[] salt = Utils.GenerateRandomBytes(16);
+        byte[] hash = Rfc2898DeriveBytes.Pbkdf2(plainText, salt, 100000, HashAlgorithmName.SHA256, 32);
+        return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
+    }
 }

@@ -56,9 +56,9 @@ class Utils
 		int prob1 = probLetras + probNumeros;
 		int prob2 = prob1 + probSimbolos;
 
-		// The loop bound calls GetInt32 again on every pass, so the length is not fixed at a
-		// single draw between largoMin and largoMax.
-		for (int i = 0; i < RandomNumberGenerator.GetInt32(largoMin, largoMax + 1); i++)
+		// The length is one draw between largoMin and largoMax.
+		int largo = RandomNumberGenerator.GetInt32(largoMin, largoMax + 1);
+		for (int i = 0; i < largo; i++)
 		{
 			// Math.Max keeps the upper bound at least 1, because GetInt32 throws when it is 0 (all
 			// probabilities zero).
@@ -66,7 +66,7 @@ class Utils
 			if (probabilidad < probLetras)
 				pass += caracteres.Substring(RandomNumberGenerator.GetInt32(caracteres.Length), 1);
 			else if (probabilidad < prob1)
-				pass += RandomNumberGenerator.GetInt32(9).ToString();
+				pass += RandomNumberGenerator.GetInt32(10).ToString();
 			else
 				pass += numeros.Substring(RandomNumberGenerator.GetInt32(numeros.Length), 1);
 		}

@@ -278,6 +278,7 @@ public partial class HogarPage : ContentPage
         {
             Dispatcher.DispatchAsync(async () =>
                  await DisplayAlert(ConstApp.AlertTituloInfo, "No puedes editar este movimiento, estás en modo de sólo lectura en este grupo, esto fue configurado por el propietario del grupo.", ConstApp.AlertOkCaption));
+            (sender as CollectionView).SelectedItem = null;
         }
         else
             (sender as CollectionView).SelectedItem = null;

@@ -96,7 +96,7 @@ public partial class NotificacionesPage : ContentPage
         {
             _viewModel.AceptarSolicitudCommand.Execute(new NotificacionNombreUsuarioDiferente { Notificacion = notificacion});
         }
-        else if (_viewModel.HogarSolicitudAceptada.NombresUsuarios.Contains(App.UsuarioAutenticado.Nombre) && !notificacion.SolicitudFromRegistrarExistente)
+        else if (_viewModel.HogarSolicitudAceptada.NombresUsuarios.Any(x => string.Equals(x, App.UsuarioAutenticado.Nombre, StringComparison.OrdinalIgnoreCase)) && !notificacion.SolicitudFromRegistrarExistente)
         {
             ValidarNombreEnHogar(notificacion, "Tu nombre principal de la APP coincide con el nombre de algún integrante del grupo, ingresa un nombre diferente para identificarte en este grupo.");
         }

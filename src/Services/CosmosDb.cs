@@ -71,14 +71,15 @@ namespace CuentasClaras.Services
             }
             catch (CosmosException ex)
             {
-                // On a conflict, a fresh GUID id is assigned and the create is retried, passing
-                // that new id as the partition key. Any other failure is rewrapped with the same
-                // message.
+                // On a conflict, a fresh GUID id is assigned and the create is retried. The new id
+                // is the partition key only where the id was. Any other failure is rewrapped with
+                // the same message.
                 if (ex.StatusCode == HttpStatusCode.Conflict)
                 {
                     BaseModel aux = item as BaseModel;
+                    bool claveEsId = partitionKey == aux.Id;
                     aux.Id = Guid.NewGuid().ToString();
-                    return await CosmosDb.AgregarItem(item, aux.Id).ConfigureAwait(false);
+                    return await CosmosDb.AgregarItem(item, claveEsId ? aux.Id : partitionKey).ConfigureAwait(false);
                 }
                 throw new Exception(ex.Message, ex);
             }
@@ -184,11 +185,11 @@ namespace CuentasClaras.Services
                 requestOptions: new QueryRequestOptions { PartitionKey = new PartitionKey(partitionKey), MaxItemCount = 1 });
 
             T user = default;
-            // Every page is read, and the value kept comes from the last page returned.
+            // Every page is read, and the value kept comes from the last page that held one.
             while (query.HasMoreResults)
             {
                 var response = await query.ReadNextAsync().ConfigureAwait(false);
-                user = response.FirstOrDefault();
+                user = response.FirstOrDefault() ?? user;
             }
 
             return user;
@@ -216,7 +217,7 @@ namespace CuentasClaras.Services
         {
             T itemEncontrado = null;
             // There is no partition key here, so the query runs across partitions and keeps the
-            // match from the last page read.
+            // match from the last page that held one.
             var query = GetCosmosContainer<T>().GetItemQueryIterator<T>(
                 new QueryDefinition("SELECT * FROM c WHERE c.id = @IdItem")
                     .WithParameter("@IdItem", idItem), requestOptions: new QueryRequestOptions { MaxItemCount = 1 });
@@ -225,7 +226,7 @@ namespace CuentasClaras.Services
             while (query.HasMoreResults)
             {
                 var response = await query.ReadNextAsync().ConfigureAwait(false);
-                itemEncontrado = response.FirstOrDefault();
+                itemEncontrado = response.FirstOrDefault() ?? itemEncontrado;
             }
             return itemEncontrado;
         }
@@ -488,6 +489,7 @@ namespace CuentasClaras.Services
             var validacion = new ClasesAux.ValidacionHogar { Validado = false };
 
             string auxNombreAct = hogarActual.Nombre;
+            bool auxHistoricoAct = hogarActual.Historico;
 
             // When a new name is given, the current group is renamed and marked Historico before
             // the copy is made, so the old group stays as an archive.
@@ -502,9 +504,9 @@ namespace CuentasClaras.Services
                 }
                 catch (Exception ex)
                 {
-                    // Only the in-memory name is rolled back here. The Historico flag set above
-                    // stays true on the object.
+                    // The in-memory name and Historico flag are rolled back here.
                     hogarActual.Nombre = auxNombreAct;
+                    hogarActual.Historico = auxHistoricoAct;
                     validacion.Mensaje = $"Cambio de nombre del grupo de '{auxNombreAct}' a '{nombreCambiarHogarActual}': {ex.Message}";
                     return validacion;
                 }
@@ -555,13 +557,13 @@ namespace CuentasClaras.Services
         }
 
         /// <summary>
-        /// The password is encrypted before the lookup, so both branches store the encrypted value.
+        /// The password is hashed with a salt before the lookup, so both branches store the hash.
         /// An e-mail already present, for example a placeholder created by an invitation, is
         /// completed in place rather than created again.
         /// </summary>
         public static async Task<Usuario> CrearUsuarioRegistrado(Usuario usuarioNuevo)
         {
-            usuarioNuevo.Password = CryptoUtils.EncryptString(usuarioNuevo.Password, false);
+            usuarioNuevo.Password = CryptoUtils.HashString(usuarioNuevo.Password);
             var usuario = await GetItemByPartitionKey<Usuario>(usuarioNuevo.Email).ConfigureAwait(false);
             if (usuario == null)
             {
@@ -880,7 +882,8 @@ namespace CuentasClaras.Services
             if (validacionHogarEstado.Validado)
             {
                 // A user who is already a member still has the request removed, and the result
-                // counts as validated.
+                // counts as validated with the group as it is.
+                validacionHogar.Hogar = validacionHogarEstado.Hogar;
                 if (!validacionHogarEstado.Hogar.IdsUsuarios.Contains(usuarioAgregarHogar.Id))
                 {
                     //Agregar nuevo usuario
@@ -909,11 +912,15 @@ namespace CuentasClaras.Services
                         var validacionHRepl = await CosmosDb.ReemplazarUsuarioHogar(validacionHogarEstado.Hogar.Id, 
                             idUsuarioHogarRegistrarReemplazar, usuarioAgregarHogar.Id).ConfigureAwait(false);
 
-                        // If the replacement fails, Validado is still set true below, but Hogar is
-                        // left null.
+                        // If the replacement fails, null is returned as for a failed update, and
+                        // the request stays.
                         if (validacionHRepl.Validado)
                         {
                             validacionHogar.Hogar = validacionHRepl.Hogar;
+                        }
+                        else
+                        {
+                            return null;
                         }
                     }                   
                 }
@@ -949,14 +956,14 @@ namespace CuentasClaras.Services
                     usuario.Confirmaciones.Add(new Confirmacion
                     {
                         Tipo = tipo,
-                        IdNuevoUsuario = usuario.Id,
+                        IdNuevoUsuario = usuarioConfirmacion.Id,
                         IdHogar = hogar.Id,
                         NombreHogar = hogar.Nombre,
                         NombreNuevoUsuario = usuarioConfirmacion.Nombre,
                         EmailNuevoUsuario = usuarioConfirmacion.Email,
                         Fecha = DateTime.UtcNow
                     });
-                    CosmosDb.ActualizarItem(usuario, usuario.Email);
+                    await CosmosDb.ActualizarItem(usuario, usuario.Email).ConfigureAwait(false);
                 }
             }
         }

@@ -23,6 +23,8 @@ namespace CuentasClaras.Services
             UseDefaultCredentials = false,
             Credentials = new NetworkCredential(_emailGenerador, _emailGeneradorPass),
         };
+        // The shared client sends one mail at a time, so a send waits for the one in progress.
+        private static readonly SemaphoreSlim _envioEnCurso = new(1, 1);
 
         public static async Task<Validacion> EnviarEmail(string emailsTo, string emailSubject, string emailBody, bool reemplazarOtp = false)
         {
@@ -55,7 +57,15 @@ namespace CuentasClaras.Services
                     mail.Body = emailBody;
                 }
 
-                await _smtpServer.SendMailAsync(mail).ConfigureAwait(false);
+                await _envioEnCurso.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    await _smtpServer.SendMailAsync(mail).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _envioEnCurso.Release();
+                }
                 return new Validacion { Validado = true };
             }
             catch (Exception ex)

@@ -628,14 +628,14 @@ internal class AdministradorViewModel : BaseViewModel
                             IdUsuarioSolicitudRegistroEnviada = usuario.IdUsuarioSolicitudRegistroEnviada
                         }, hogar.Id).ConfigureAwait(false);
                         Logs.Add("      Reemplazo creado: " + nuevoUsuario.Id + ": " + nuevoUsuario.Nombre);
-                        // The result is only logged. The original user is deleted on the next step
-                        // whether or not the swap was reported as validated.
+                        // The original user is deleted on the next step only when the swap was
+                        // reported as validated.
                         var resReplace = await CosmosDb.ReemplazarUsuarioHogar(hogar.Id, usuario.Id, nuevoUsuario.Id).ConfigureAwait(false);
                         if (resReplace.Validado)
                         {
                             Logs.Add("      Reemplazado en grupo");
                         }
-                        bool resDelete = await CosmosDb.BorrarItem<Usuario>(usuario.Id, usuario.Email);
+                        bool resDelete = resReplace.Validado && await CosmosDb.BorrarItem<Usuario>(usuario.Id, usuario.Email);
                         if (resDelete)
                         {
                             Logs.Add("      Original borrado");

@@ -155,9 +155,8 @@ namespace CuentasClaras.ViewModels
             else //borrado o no encontrado
             {
                 borradoOrNoEncontrado = true;
-                // The group is dropped from the signed-in user's list. FindIndex gives -1 when the
-                // group is not there, and RemoveAt(-1) throws.
-                App.HogaresUsuarioAutenticado!.RemoveAt(App.HogaresUsuarioAutenticado!.FindIndex(x => x.Id == Hogar.Id));
+                // The group is dropped from the signed-in user's list, if it is still there.
+                App.HogaresUsuarioAutenticado!.RemoveAll(x => x.Id == Hogar.Id);
             }
 
             if (borradoOrNoEncontrado)

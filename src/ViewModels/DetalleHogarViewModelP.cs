@@ -458,12 +458,12 @@ namespace CuentasClaras.ViewModels
         /// Comando para cambiar el nombre del usuario en el hogar (y en los gasto)
         /// </summary>
         public ICommand CambiarNombreUsuarioCommand { get; }
-        /// <summary>
-        /// This command has no IsBusy guard at the start, unlike the others, so it can run while
-        /// another operation is in progress.
-        /// </summary>
         private async Task EjecutarCambiarNombreUsuarioCommand(UsuarioIdNombre usuarioIdNombre)
         {
+            if (IsBusy)
+            {
+                return;
+            }
             string msgComplementoErr = "cambiar el nombre del integrante";
             if (!ValidarInternet(msgComplementoErr, true, null))
             {
@@ -606,7 +606,11 @@ namespace CuentasClaras.ViewModels
                     // Deletion only marks the group as deleted. The message tells the user the
                     // group can be restored for ConstApp.DiasBorrarHogaresBorrados days.
                     Hogar.Borrado = true;
-                    await CosmosDb.ActualizarItem(Hogar, Hogar.Id).ConfigureAwait(false);
+                    if (await CosmosDb.ActualizarItem(Hogar, Hogar.Id).ConfigureAwait(false) == null)
+                    {
+                        OnFinalizadoGeneral(FinalizadoGeneralEventArgs.TiposFinalizado.ErrRwBd, msgComplementoErr);
+                        return;
+                    }
                     //Enviar email con los gastos del grupo borrado
                     if (Gastos?.Count > 0)
                     {

@@ -621,6 +621,11 @@ internal class HogarViewModel : BaseHogarViewModel
 
     private async Task EjecutarDuplicarCommand()
     {
+        if (IsBusy)
+        {
+            return;
+        }
+
         string msgComplementoErr = "duplicar el grupo con los mismos integrantes";
 
         if (!ValidarInternet(msgComplementoErr, true))

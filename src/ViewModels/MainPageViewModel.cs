@@ -419,6 +419,7 @@ namespace CuentasClaras.ViewModels
             // skipped.
             if (BaseModoPage)
             {
+                IsBusy = false;
                 OnIrToModoPage(usuVal.Id);
                 return;
             }
@@ -641,7 +642,7 @@ namespace CuentasClaras.ViewModels
                         // Code validation therefore always acts on the last code actually sent,
                         // even if the fields have been edited since.
                         CodigoEsParaIniciarSesion = esParaIniciarSesion;
-                        EmailCodigoEnviado = toEmail;
+                        EmailCodigoEnviado = toEmail.ToLower();
                         OnEnviarCodigoCompletado();
                     }
                     else
@@ -712,7 +713,7 @@ namespace CuentasClaras.ViewModels
 
                 if (CodigoEsParaIniciarSesion)
                 {
-                    // The lookup uses the e-mail the code was sent to as the partition key.
+                    // The lookup uses the lower-cased e-mail the code was sent to as the partition key.
                     Usuario itemObtenido = await CosmosDb.GetItemByPartitionKey<Usuario>(EmailCodigoEnviado).ConfigureAwait(false);
 
                     if (itemObtenido == null)

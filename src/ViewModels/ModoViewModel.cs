@@ -95,16 +95,15 @@ namespace CuentasClaras.ViewModels
 
                 TextoLabel = "2. Agrega un movimiento sin conexión, selecciona el hogar:";
 
-                // ConfigureAwait(false) means the code after this may resume off the UI thread, so
-                // the property setters below can raise change notifications from a background
-                // thread.
-                List<Hogar> hogaresLoc = await App.LocalDb.GetHogaresAsync().ConfigureAwait(false);
+                // The awaits resume on the UI thread, so the property setters below raise change
+                // notifications there.
+                List<Hogar> hogaresLoc = await App.LocalDb.GetHogaresAsync();
 
                 // NumGastos is set before the list is assigned to HogaresLoc, since Hogar does not
                 // announce its change, so the views bind the counts.
                 foreach (Hogar hogarLoc in hogaresLoc)
                 {
-                    List<Gasto> gastos = await App.LocalDb.GetGastosHogarAsync(hogarLoc.Id).ConfigureAwait(false);
+                    List<Gasto> gastos = await App.LocalDb.GetGastosHogarAsync(hogarLoc.Id);
                     hogarLoc.NumGastos = gastos.Count;
                 }
                 HogaresLoc = hogaresLoc.OrderBy(x => x.Nombre).ToList();

@@ -219,8 +219,8 @@ namespace CuentasClaras.ViewModels
                 {
                     Notificacion = notificacion
                 };
-                // IsBusy stays set here; the nested call clears it in its finally block. The early
-                // return above, and an early return inside that call when offline, leave it set.
+                // IsBusy stays set here; the nested call clears it, also when offline. The early
+                // return above leaves it for the page, which runs the accept or clears it.
                 await EjecutarAceptarSolicitudCommand(notificacionNombreUsuarioDiferente).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -240,8 +240,12 @@ namespace CuentasClaras.ViewModels
         {
             string msgComplementoErr = "aceptar la invitación";
 
+            // IsBusy is cleared here too, since the validate command may hold it.
             if (!ValidarInternet(msgComplementoErr))
+            {
+                IsBusy = false;
                 return;
+            }
 
             try
             {

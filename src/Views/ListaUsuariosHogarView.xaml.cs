@@ -61,9 +61,8 @@ public partial class ListaUsuariosHogarView : ContentView
 				// and then hits the duplicate check below.
 				if (nombreActual.Nombre != nuevoNombre)
 				{
-					// Case-insensitive across every member, including the one being renamed, so
-					// "ana" to "Ana" is reported as already existing.
-					var yaExiste = _viewModel.UsuariosEnHogar.Any(x => string.Equals(x.Nombre, nuevoNombre, StringComparison.OrdinalIgnoreCase));
+					// Case-insensitive across the other members, so "ana" to "Ana" is allowed.
+					var yaExiste = _viewModel.UsuariosEnHogar.Any(x => x.Id != idUsuario && string.Equals(x.Nombre, nuevoNombre, StringComparison.OrdinalIgnoreCase));
 					if (yaExiste)
 					{
 						IngresarNombreUsuarioCambiar(idUsuario, $"Ya existe un integrante llamado '{nuevoNombre}' en el grupo, usa otro nombre.");

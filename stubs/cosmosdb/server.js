@@ -179,13 +179,14 @@ function docHeaders(doc) {
   return { etag: doc._etag };
 }
 
-// A page of results: maxItemCount honoured, x-ms-continuation only where more results follow.
+// A page of results: maxItemCount honoured, and x-ms-continuation after every full page, as the
+// service does, so a full last page is followed by an empty one.
 function page(req, res, items) {
   const max = Number(req.headers["x-ms-max-item-count"] || -1);
   const start = Number(req.headers["x-ms-continuation"] || 0);
   const end = max > 0 ? start + max : items.length;
   const headers = { "x-ms-item-count": String(Math.min(end, items.length) - start) };
-  if (end < items.length) headers["x-ms-continuation"] = String(end);
+  if (max > 0 && end <= items.length) headers["x-ms-continuation"] = String(end);
   send(res, 200, { _rid: "", Documents: items.slice(start, end), _count: Math.min(end, items.length) - start }, headers);
 }
 

@@ -18,6 +18,7 @@ public class CosmosDbTests
 
         Assert.Equal(ana.Id, (await CosmosDb.GetItemByPartitionKey<Usuario>(ana.Email)).Id);
         Assert.Equal(beto.Id, (await CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email)).Id);
+        Assert.Equal(beto.Email, (await CosmosDb.GetItemById<Usuario>(beto.Id)).Email);
         var encontrado = await CosmosDb.GetItemDetalleEncontrado<Usuario>(ana.Id, ana.Email);
         Assert.True(encontrado.Encontrado);
         Assert.Equal("Ana", encontrado.BaseModel.Nombre);

@@ -209,8 +209,9 @@ public class GruposTests
         var vm = Grupos.AbrirHogar(hogar);
         Flujo.Ejecutar(vm, vm.RefrescarPaginaCommand, null, "RefrescarListaCompletado");
 
-        Assert.Equal(FinalizadoGeneralEventArgs.TiposFinalizado.Ok, Flujo.Ejecutar(vm, vm.DuplicarCommand).Aviso.TipoFinalizado);
-        var copia = CosmosDb.GetHogaresUsuario(usuario.Id).Result.Single(h => h.Nombre == "Casa - Copia");
+        // A second tap while the first runs is ignored.
+        Assert.Equal(FinalizadoGeneralEventArgs.TiposFinalizado.Ok, Flujo.Ejecutar(vm, () => { vm.DuplicarCommand.Execute(null); vm.DuplicarCommand.Execute(null); }).Aviso.TipoFinalizado);
+        var copia = Assert.Single(CosmosDb.GetHogaresUsuario(usuario.Id).Result, h => h.Nombre.StartsWith("Casa - Copia"));
         var integrantes = CosmosDb.GetItemsByIds<Usuario>(copia.IdsUsuarios).Result;
         Assert.Equal(copia.NombresUsuarios, copia.IdsUsuarios.Select(id => integrantes.Single(u => u.Id == id).Nombre));
         Assert.Equal(copia.Id, integrantes.Single(u => u.Nombre == "Pedro").Email);
@@ -251,7 +252,6 @@ public class GruposTests
         Assert.DoesNotContain(ana.Id, despues.IdsUsuarios);
         Assert.Equal(hogar.Id, CosmosDb.GetItem<Usuario>(despues.IdsUsuarios[0], hogar.Id).Result.Email);
         Assert.Equal(despues.IdsUsuarios[0], CosmosDb.GetGastosHogar(hogar.Id).Result[0].Pagos[0].IdUsuario);
-        Thread.Sleep(300);
         Assert.Contains(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Confirmaciones, c => c.IdHogar == hogar.Id && c.Tipo == Confirmacion.TipoConfirmacion.SalidaHogar);
         Assert.DoesNotContain(App.HogaresUsuarioAutenticado, h => h.Id == hogar.Id);
 

@@ -46,6 +46,7 @@ public class InicioTests
         var guardado = CosmosDb.GetItemByPartitionKey<Usuario>(usuario.Email).Result;
         Assert.Equal("Ana", guardado.Nombre);
         Assert.False(string.IsNullOrEmpty(guardado.Password));
+        Assert.Equal(ConstApp.AuxDecryptError, CryptoUtils.DecryptString(guardado.Password));
         Assert.Contains(Correos.Para(usuario.Email), c => c.Asunto.Contains("Te has registrado"));
         Assert.True(JwtService.IsJwtTokenValid().Result);
         Assert.Equal(usuario.Id, JwtService.GetUsuarioValidarSesion().Result.Id);
@@ -125,6 +126,7 @@ public class InicioTests
         var (navegacion, pagina, vm) = AbrirMainPage(true, false);
         Assert.True(ValidarSesion(navegacion, vm).Ocurrio("IrToModoPage"));
         Assert.Equal(["ModoPage"], Entorno.Pila(navegacion));
+        Assert.False(vm.IsBusy);
 
         (navegacion, pagina, vm) = AbrirMainPage(false, false);
         Assert.True(ValidarSesion(navegacion, vm).Ocurrio("ValidarSesionCompletado"));

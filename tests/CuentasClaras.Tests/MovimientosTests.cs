@@ -127,9 +127,11 @@ public class MovimientosTests
             var navegacion = Entorno.Navegacion(() => new ModoPage(App.UsuarioAutenticado.Id));
             var vmModo = Flujo.VistaModelo<ModoViewModel>(navegacion.CurrentPage);
             var contadosAlMostrar = new List<int?>();
-            vmModo.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vmModo.HogaresLoc)) contadosAlMostrar.AddRange(vmModo.HogaresLoc.Select(h => h.NumGastos)); };
+            var enHiloPrincipal = new List<bool>();
+            vmModo.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vmModo.HogaresLoc)) { contadosAlMostrar.AddRange(vmModo.HogaresLoc.Select(h => h.NumGastos)); enHiloPrincipal.Add(MainThread.IsMainThread); } };
             Flujo.Ejecutar(vmModo, () => Entorno.Mostrar(navegacion));
             Assert.Equal([0], contadosAlMostrar);
+            Assert.Equal([true], enHiloPrincipal);
 
             for (int i = 1; i <= ConstApp.MaximoMovimientosOffline; i++)
             {

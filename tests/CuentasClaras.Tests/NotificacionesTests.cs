@@ -1,3 +1,4 @@
+using CuentasClaras.ClasesAux;
 using CuentasClaras.Models;
 using CuentasClaras.ModelsPages;
 using CuentasClaras.Pages;
@@ -68,6 +69,12 @@ public class NotificacionesTests
     {
         var (ana, beto, hogar) = AnaInvitaABeto();
         var vm = AbrirNotificaciones();
+        // Offline, the accept that the page runs while the validation holds IsBusy lets it go.
+        Plataforma.Dispositivo.SinRed = true;
+        vm.IsBusy = true;
+        Flujo.Ejecutar(vm, vm.AceptarSolicitudCommand, new NotificacionNombreUsuarioDiferente { Notificacion = vm.Notificaciones[0] });
+        Plataforma.Dispositivo.SinRed = false;
+        Assert.False(vm.IsBusy);
 
         var resultado = Flujo.Ejecutar(vm, vm.ValidarHogarSolicitudAceptarCommand, vm.Notificaciones[0]);
 
@@ -75,10 +82,10 @@ public class NotificacionesTests
         Assert.Equal([ana.Id, beto.Id], Grupos.Leer(hogar).IdsUsuarios);
         Assert.Empty(CosmosDb.GetItemByPartitionKey<Usuario>(beto.Email).Result.Solicitudes);
         Assert.Contains(App.HogaresUsuarioAutenticado, h => h.Id == hogar.Id);
-        Thread.Sleep(300);
         var confirmacion = Assert.Single(CosmosDb.GetItemByPartitionKey<Usuario>(ana.Email).Result.Confirmaciones);
         Assert.Equal(Confirmacion.TipoConfirmacion.AceptacionHogar, confirmacion.Tipo);
         Assert.Equal("Beto", confirmacion.NombreNuevoUsuario);
+        Assert.Equal(beto.Id, confirmacion.IdNuevoUsuario);
     }
 
     [Fact]

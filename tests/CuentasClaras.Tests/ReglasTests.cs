@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using CuentasClaras.Converters;
 using CuentasClaras.Generales;
 using CuentasClaras.Models;
 using Xunit;
@@ -40,5 +41,23 @@ public class ReglasTests
         Assert.Equal("Mercado semanal", Utils.TextoMasParecido("mercado", textos));
         Assert.Equal("", Utils.TextoMasParecido("luz", textos));
         Assert.Equal("", Utils.TextoMasParecido(" ", textos));
+    }
+
+    [Fact]
+    public void Cifrado_DaOtroTextoCadaVez_YSeDescifra()
+    {
+        var primero = CryptoUtils.EncryptString("123456");
+
+        Assert.NotEqual(primero, CryptoUtils.EncryptString("123456"));
+        Assert.Equal("123456", CryptoUtils.DecryptString(primero));
+    }
+
+    [Fact]
+    public void ValorConSigno_VacioVuelveACero()
+    {
+        var convertidor = new CurrencyConverterMas();
+
+        Assert.Equal(decimal.Zero, convertidor.ConvertBack("", typeof(double), null, null));
+        Assert.Equal(1500L, convertidor.ConvertBack(convertidor.Convert(1500d, typeof(string), null, null), typeof(double), null, null));
     }
 }
