@@ -57,8 +57,8 @@ public partial class ListaUsuariosHogarView : ContentView
 			if (Utils.IsValidName(nuevoNombre))
 			{
 
-				// Renaming to the identical name sends no command; a case-only change still passes
-				// and then hits the duplicate check below.
+				// Renaming to the identical name sends no command; a case-only change goes on to the
+				// duplicate check below.
 				if (nombreActual.Nombre != nuevoNombre)
 				{
 					// Case-insensitive across the other members, so "ana" to "Ana" is allowed.
