@@ -49,12 +49,14 @@ internal class CryptoUtils
             using (Aes aesAlg = Aes.Create())
             {
                 byte[] datos = Convert.FromBase64String(cipherText);
+                // Under the process key the first 16 bytes are the IV.
+                int inicioCifrado = keyFixed ? 0 : 16;
                 aesAlg.Key = keyFixed ? KeyFixed : Key;
-                aesAlg.IV = keyFixed ? IVFixed : datos[..16];
+                aesAlg.IV = keyFixed ? IVFixed : datos[..inicioCifrado];
 
                 var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
 
-                using (var msDecrypt = new MemoryStream(datos, keyFixed ? 0 : 16, datos.Length - (keyFixed ? 0 : 16)))
+                using (var msDecrypt = new MemoryStream(datos, inicioCifrado, datos.Length - inicioCifrado))
                 using(var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                 using(var srDecrypt = new StreamReader(csDecrypt))
                 {
