@@ -49,24 +49,23 @@ namespace CuentasClaras.Services
         private static Container GetCosmosContainer<T>(bool conWrite = false)
         {
             var cosmosClient = conWrite ? GetCosmosWriteClient() : GetCosmosReadClient();
-            return cosmosClient.GetContainer("GastosHogar", ConstCosmos.CollectionCosmosId<T>());
+            return cosmosClient.GetContainer(ConstCosmos.DatabaseId, ConstCosmos.CollectionCosmosId<T>());
         }
 
         /// <summary>
         /// Only 200 to 299 inclusive counts as success.
         /// </summary>
-        private static bool IsSuccessStatusCode(in HttpStatusCode statusCode)
+        private static bool IsSuccessStatusCode(HttpStatusCode statusCode)
         {
             int numericStatusCode = (int)statusCode;
-            return ((numericStatusCode >= 200) && (numericStatusCode <= 299));
+            return numericStatusCode >= 200 && numericStatusCode <= 299;
         }
 
         public static async Task<T> AgregarItem<T>(T item, string partitionKey) where T : BaseModel
         {
             try
             {
-                ItemResponse<T> response;
-                response = await GetCosmosContainer<T>(true).CreateItemAsync(item, new PartitionKey(partitionKey)).ConfigureAwait(false);
+                var response = await GetCosmosContainer<T>(true).CreateItemAsync(item, new PartitionKey(partitionKey)).ConfigureAwait(false);
                 return response.Resource;
             }
             catch (CosmosException ex)
@@ -76,10 +75,9 @@ namespace CuentasClaras.Services
                 // the same message.
                 if (ex.StatusCode == HttpStatusCode.Conflict)
                 {
-                    BaseModel aux = item as BaseModel;
-                    bool claveEsId = partitionKey == aux.Id;
-                    aux.Id = Guid.NewGuid().ToString();
-                    return await CosmosDb.AgregarItem(item, claveEsId ? aux.Id : partitionKey).ConfigureAwait(false);
+                    bool claveEsId = partitionKey == item.Id;
+                    item.Id = Guid.NewGuid().ToString();
+                    return await CosmosDb.AgregarItem(item, claveEsId ? item.Id : partitionKey).ConfigureAwait(false);
                 }
                 throw new Exception(ex.Message, ex);
             }
@@ -116,8 +114,7 @@ namespace CuentasClaras.Services
                 // partition key.
                 if (ex.StatusCode == HttpStatusCode.Conflict)
                 {
-                    BaseModel aux = item as BaseModel;
-                    aux.Id = Guid.NewGuid().ToString();
+                    item.Id = Guid.NewGuid().ToString();
                     return await CosmosDb.UpsertItem(item, partitionKey).ConfigureAwait(false);
                 }
                 throw new Exception(ex.Message, ex);
@@ -146,10 +143,9 @@ namespace CuentasClaras.Services
             try
             {
                 var response = await GetCosmosContainer<T>().ReadItemAsync<T>(id, new PartitionKey(partitionKey)).ConfigureAwait(false);
-                HttpStatusCode statusCode = response.StatusCode;
                 // A read that returns without throwing but with a non-2xx status is reported as a
                 // read error, not as missing.
-                if (IsSuccessStatusCode(in statusCode))
+                if (IsSuccessStatusCode(response.StatusCode))
                 {
                     return new ClasesAux.BaseModelEncontrado<T>() { BaseModel = response.Resource, Encontrado = true, OtroErrorLectura = false };
                 }
@@ -200,8 +196,7 @@ namespace CuentasClaras.Services
             try
             {
                 var response = await GetCosmosContainer<T>(true).DeleteItemAsync<T>(id, new PartitionKey(partitionKey)).ConfigureAwait(false);
-                HttpStatusCode statusCode = response.StatusCode;
-                return IsSuccessStatusCode(in statusCode);
+                return IsSuccessStatusCode(response.StatusCode);
             }
             catch (CosmosException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
@@ -236,7 +231,7 @@ namespace CuentasClaras.Services
             var items = new List<T>();
             var client = GetCosmosContainer<T>();
             var queryable = new QueryDefinition("SELECT * FROM c");
-            Microsoft.Azure.Cosmos.FeedIterator<T> resultSet = client.GetItemQueryIterator<T>(
+            FeedIterator<T> resultSet = client.GetItemQueryIterator<T>(
                 queryable, requestOptions: null);
             while (resultSet.HasMoreResults)
             {
@@ -251,7 +246,7 @@ namespace CuentasClaras.Services
             var items = new List<T>();
             var client = GetCosmosContainer<T>();
             var queryable = new QueryDefinition("SELECT * FROM c WHERE " + condicion);
-            Microsoft.Azure.Cosmos.FeedIterator<T> resultSet = client.GetItemQueryIterator<T>(
+            FeedIterator<T> resultSet = client.GetItemQueryIterator<T>(
                 queryable, requestOptions: null);
             while (resultSet.HasMoreResults)
             {
@@ -267,7 +262,7 @@ namespace CuentasClaras.Services
             var client = GetCosmosContainer<T>();
             // The whole id list goes in as one array parameter. An empty list matches nothing.
             var queryable = new QueryDefinition("SELECT * FROM c WHERE " + "ARRAY_CONTAINS(@IdsItems, c.id)").WithParameter("@IdsItems", ids);
-            Microsoft.Azure.Cosmos.FeedIterator<T> resultSet = client.GetItemQueryIterator<T>(
+            FeedIterator<T> resultSet = client.GetItemQueryIterator<T>(
                 queryable, requestOptions: null);
             while (resultSet.HasMoreResults)
             {
@@ -315,7 +310,7 @@ namespace CuentasClaras.Services
             // This matches groups whose idsUsuarios array holds the given user id, across all
             // partitions.
             var queryable = new QueryDefinition("SELECT * FROM c WHERE " + "ARRAY_CONTAINS(c.idsUsuarios, @idUsuario)").WithParameter("@idUsuario", idUsuario);
-            Microsoft.Azure.Cosmos.FeedIterator<Hogar> resultSet = client.GetItemQueryIterator<Hogar>(
+            FeedIterator<Hogar> resultSet = client.GetItemQueryIterator<Hogar>(
                 queryable, requestOptions: null);
             while (resultSet.HasMoreResults)
             {
@@ -336,7 +331,7 @@ namespace CuentasClaras.Services
             var queryable = new QueryDefinition("SELECT * FROM c" +
                 " WHERE " + "ARRAY_CONTAINS(c.pagos, { 'idUsuario': @idUsuario }, true)")
                 .WithParameter("@idUsuario", idUsuario);
-            Microsoft.Azure.Cosmos.FeedIterator<Gasto> resultSet = client.GetItemQueryIterator<Gasto>(
+            FeedIterator<Gasto> resultSet = client.GetItemQueryIterator<Gasto>(
                 queryable, requestOptions: new QueryRequestOptions() { PartitionKey = new PartitionKey(idHogar), MaxItemCount = 1 });
             while (resultSet.HasMoreResults)
             {
@@ -388,7 +383,7 @@ namespace CuentasClaras.Services
                     " WHERE " + "ARRAY_CONTAINS(c.pagos, { 'idUsuario': @idUsuario }, true) OR " +
                     "ARRAY_CONTAINS(c.beneficios, { 'idUsuario': @idUsuario }, true)")
                     .WithParameter("@idUsuario", usuarioIdNombre.Id);
-                Microsoft.Azure.Cosmos.FeedIterator<Gasto> resultSet = client.GetItemQueryIterator<Gasto>(
+                FeedIterator<Gasto> resultSet = client.GetItemQueryIterator<Gasto>(
                     queryable, requestOptions: new QueryRequestOptions() { PartitionKey = new PartitionKey(hogar.Id) });
                 while (resultSet.HasMoreResults)
                 {
@@ -543,7 +538,7 @@ namespace CuentasClaras.Services
             }
             try
             {
-                var resp = await CosmosDb.AgregarItem(gastoBalancear, validacionDuplicado.Hogar.Id).ConfigureAwait(false);
+                await CosmosDb.AgregarItem(gastoBalancear, validacionDuplicado.Hogar.Id).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -699,7 +694,7 @@ namespace CuentasClaras.Services
             // This selects the users whose id appears in the group's IdsUsuarios, in whatever
             // order the service returns them.
             var queryable = new QueryDefinition("SELECT * FROM c WHERE " + "ARRAY_CONTAINS(@IdsUsuarios, c.id)").WithParameter("@IdsUsuarios", hogar.IdsUsuarios);
-            Microsoft.Azure.Cosmos.FeedIterator<Usuario> resultSet = client.GetItemQueryIterator<Usuario>(
+            FeedIterator<Usuario> resultSet = client.GetItemQueryIterator<Usuario>(
                 queryable, requestOptions: null);
             while (resultSet.HasMoreResults)
             {
@@ -714,7 +709,7 @@ namespace CuentasClaras.Services
             var gastos = new List<Gasto>();
             var client = GetCosmosContainer<Gasto>();
 
-            Microsoft.Azure.Cosmos.FeedIterator<Gasto> resultSet = client.GetItemQueryIterator<Gasto>(
+            FeedIterator<Gasto> resultSet = client.GetItemQueryIterator<Gasto>(
                 requestOptions: new QueryRequestOptions() { MaxItemCount = -1, PartitionKey = new PartitionKey(idHogar) });
             while (resultSet.HasMoreResults)
             {
@@ -830,10 +825,10 @@ namespace CuentasClaras.Services
                     {
                         try
                         {
-                            var usuarioVerifNoRegTuvDesFin = await CosmosDb.GetItem<Usuario>(idUsuarioExistenteNoRegistrado, hogar.Id);
-                            usuarioVerifNoRegTuvDesFin.IdUsuarioSolicitudRegistroEnviada = usuario.Id;
-                            var routAux = await CosmosDb.ActualizarItem(usuarioVerifNoRegTuvDesFin, usuarioVerifNoRegTuvDesFin.Email).ConfigureAwait(false);
-                            if (routAux == null)
+                            var usuarioNoRegistrado = await CosmosDb.GetItem<Usuario>(idUsuarioExistenteNoRegistrado, hogar.Id);
+                            usuarioNoRegistrado.IdUsuarioSolicitudRegistroEnviada = usuario.Id;
+                            var usuarioNoRegistradoActualizado = await CosmosDb.ActualizarItem(usuarioNoRegistrado, usuarioNoRegistrado.Email).ConfigureAwait(false);
+                            if (usuarioNoRegistradoActualizado == null)
                             {
                                 procederConCreacionSolicitud = false;
                             }
@@ -933,7 +928,7 @@ namespace CuentasClaras.Services
 
             //Borrar la solicitud
             usuarioAgregarHogar.Solicitudes.RemoveAt(indiceSolicitudEnUsuario);
-            var usuarioActualizado = await CosmosDb.ActualizarItem(usuarioAgregarHogar, usuarioAgregarHogar.Email).ConfigureAwait(false);
+            await CosmosDb.ActualizarItem(usuarioAgregarHogar, usuarioAgregarHogar.Email).ConfigureAwait(false);
 
             if (validacionHogar.Validado)
             {
@@ -946,10 +941,10 @@ namespace CuentasClaras.Services
 
         public static async Task CrearConfirmaciones(Usuario usuarioConfirmacion, Hogar hogar, Confirmacion.TipoConfirmacion tipo)
         {
-            var usuariosHogar = GetUsuariosHogar(hogar).ConfigureAwait(false);
+            var usuariosHogar = await GetUsuariosHogar(hogar).ConfigureAwait(false);
             // Placeholder members, whose Email equals the group id, are left out, and so is the
             // user being confirmed.
-            foreach (var usuario in (await usuariosHogar).Where(x => x.Email != hogar.Id))
+            foreach (var usuario in usuariosHogar.Where(x => x.Email != hogar.Id))
             {
                 if (usuario.Id != usuarioConfirmacion.Id)
                 {
@@ -983,7 +978,7 @@ namespace CuentasClaras.Services
             }
             try
             {
-                var usuarioActualizado = await CosmosDb.ActualizarItem(usuario, usuario.Email).ConfigureAwait(false);
+                await CosmosDb.ActualizarItem(usuario, usuario.Email).ConfigureAwait(false);
                 return true;
             }
             catch
