@@ -103,8 +103,8 @@ public partial class AdministradorPage : ContentPage
 
             // The current installed version is offered as the default only when the button matches
             // the running platform; otherwise the prompt starts empty.
-            string versionAMostrar = (DeviceInfo.Platform == DevicePlatform.WinUI && plataforma == "Uwp")
-                                    || (DeviceInfo.Platform == DevicePlatform.Android && plataforma == "Android")
+            string versionAMostrar = (DeviceInfo.Platform == DevicePlatform.WinUI && plataforma == ConstCosmos.Parametro_VersionSufijoUwp)
+                                    || (DeviceInfo.Platform == DevicePlatform.Android && plataforma == ConstCosmos.Parametro_VersionSufijoAndroid)
                                      ? VersionTracking.CurrentVersion : "";
 
             var result = await DisplayPromptAsync("Actualizar versión", "Ingresa el nombre actual de la versión UWP",

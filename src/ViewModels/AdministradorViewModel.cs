@@ -183,7 +183,7 @@ internal class AdministradorViewModel : BaseViewModel
         {
             // The parameter code is the platform name with "Version" in front of it. That code is
             // both the document's Codigo and its partition key.
-            string codigoParametro = "Version" + cambiarVersionParametros.Plataforma;
+            string codigoParametro = ConstCosmos.Parametro_VersionPrefijo + cambiarVersionParametros.Plataforma;
             ParametroApp parametroApp = await CosmosDb.GetItemByPartitionKey<ParametroApp>(codigoParametro).ConfigureAwait(false);
             // If no parameter exists yet for this platform, a new one is created, so the first run
             // for a new platform also succeeds.

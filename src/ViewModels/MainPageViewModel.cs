@@ -238,11 +238,11 @@ namespace CuentasClaras.ViewModels
                 // the exception below, and callers report it as a failure.
                 if (DeviceInfo.Platform == DevicePlatform.WinUI)
                 {
-                    itemValorBaseDatosVersion = "VersionUwp";
+                    itemValorBaseDatosVersion = ConstCosmos.Parametro_VersionUwp;
                 }
                 else if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
-                    itemValorBaseDatosVersion = "VersionAndroid";
+                    itemValorBaseDatosVersion = ConstCosmos.Parametro_VersionAndroid;
                 }
                 else
                 {
