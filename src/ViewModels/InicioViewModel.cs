@@ -1,6 +1,6 @@
 using AsyncAwaitBestPractices;
 using CuentasClaras.ClasesEventArgs;
-using ConstsApp = CuentasClaras.Generales.ConstApp;
+using CuentasClaras.Generales;
 using CuentasClaras.Models;
 using CuentasClaras.Services;
 using Microsoft.Maui.Controls;
@@ -32,7 +32,7 @@ namespace CuentasClaras.ViewModels
         /// The email is copied before the authenticated user is replaced, so handlers receive the
         /// old address, not an empty one.
         /// </summary>
-        void OnCerrarSesionCompletado(in string email) => _cerrarSesionCompletadoEventManager.RaiseEvent(this, email, nameof(CerrarSesionCompletado));
+        void OnCerrarSesionCompletado(string email) => _cerrarSesionCompletadoEventManager.RaiseEvent(this, email, nameof(CerrarSesionCompletado));
         #endregion
 
         #region InicioViewModel: Parámetros capturados, calculados o predeterminados por el usuario
@@ -91,8 +91,8 @@ namespace CuentasClaras.ViewModels
             IrToDescargasCommand = new Command(async () => await EjecutarIrToDescargasCommand());
 
             //Títulos
-            Titulo = ConstsApp.NombreApp;
-            Subtitulo = ConstsApp.NombreMenuPrincipal;
+            Titulo = ConstApp.NombreApp;
+            Subtitulo = ConstApp.NombreMenuPrincipal;
         }
 
         async Task EjecutarCerrarSesionCommand()
@@ -113,7 +113,7 @@ namespace CuentasClaras.ViewModels
 
                 // Raised after App.UsuarioAutenticado is reset, so handlers see a blank user and
                 // only the old email through the argument.
-                OnCerrarSesionCompletado(in emailAux);
+                OnCerrarSesionCompletado(emailAux);
             }
             catch (Exception ex)
             {
@@ -249,7 +249,7 @@ namespace CuentasClaras.ViewModels
             IsBusy = true;
             try
             {
-                await BrowserServices.OpenBrowser(ConstsApp.UriAppDescargas);
+                await BrowserServices.OpenBrowser(ConstApp.UriAppDescargas);
             }
             catch (Exception ex)
             {

@@ -28,7 +28,7 @@ namespace CuentasClaras.ViewModels
             add => _hogarValidadoEventManager.AddEventHandler(value);
             remove => _hogarValidadoEventManager.RemoveEventHandler(value);
         }
-        void OnHogarValidado(in Notificacion notificacion) => _hogarValidadoEventManager.RaiseEvent(this, notificacion, nameof(HogarValidado));
+        void OnHogarValidado(Notificacion notificacion) => _hogarValidadoEventManager.RaiseEvent(this, notificacion, nameof(HogarValidado));
 
         readonly WeakEventManager<Hogar> _aceptarSolicitudCompletadoEventManager = new();
         public event EventHandler<Hogar> AceptarSolicitudCompletado
@@ -36,7 +36,7 @@ namespace CuentasClaras.ViewModels
             add => _aceptarSolicitudCompletadoEventManager.AddEventHandler(value);
             remove => _aceptarSolicitudCompletadoEventManager.RemoveEventHandler(value);
         }
-        void OnAceptarSolicitudCompletado(in Hogar hogar) => _aceptarSolicitudCompletadoEventManager.RaiseEvent(this, hogar, nameof(AceptarSolicitudCompletado));
+        void OnAceptarSolicitudCompletado(Hogar hogar) => _aceptarSolicitudCompletadoEventManager.RaiseEvent(this, hogar, nameof(AceptarSolicitudCompletado));
 
         readonly WeakEventManager _borrarNotificacionCompletadoEventManager = new();
         public event EventHandler BorrarNotificacionCompletado
@@ -159,7 +159,7 @@ namespace CuentasClaras.ViewModels
             // offline; an automatic one goes on and rebuilds the list from the user data already
             // in memory.
             bool sinInternet = !ValidarInternet(msgComplementoErr, porUsuario);
-            if (sinInternet & porUsuario)
+            if (sinInternet && porUsuario)
                 return;
 
             IsBusy = true;
