@@ -12,7 +12,6 @@ public  class BaseBaseModel : INotifyPropertyChanged
   /// </summary>
   protected void HandlePropertyChanged([CallerMemberName] string propertyName = "")
   {
-    PropertyChangedEventArgs e = new PropertyChangedEventArgs(propertyName);
-    PropertyChanged?.Invoke(this, e);
+    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
   }
 }

@@ -84,11 +84,11 @@ public partial class DetalleGastoPage : ContentPage
 
     private void Handle_SugerenciaCompletado(object sender, EventArgs e)
     {
-        Dispatcher.Dispatch(new Action(() =>
+        Dispatcher.Dispatch(() =>
         {
             // The button shows only when the lookup returned a non-blank suggestion.
             _viewModel.SugerenciaVisible = !string.IsNullOrWhiteSpace(_viewModel.Sugerencia);
-        }));
+        });
     }
 
     private void Borrar_Clicked(object sender, EventArgs e)
@@ -117,7 +117,7 @@ public partial class DetalleGastoPage : ContentPage
 
     private void Entry_TextChanged(object sender, TextChangedEventArgs e)
     {
-        Dispatcher.Dispatch(new Action(() => {
+        Dispatcher.Dispatch(() => {
             Entry entry = (Entry)sender;
             if (entry.IsFocused)
             {
@@ -131,12 +131,12 @@ public partial class DetalleGastoPage : ContentPage
                     _viewModel.CambiosRealizadosEnPagosOrGastos = true;
                 }
             }
-        }));
+        });
     }
 
     private void Entry_Focused(object sender, FocusEventArgs e)
     {
-        Dispatcher.Dispatch(new Action(() =>
+        Dispatcher.Dispatch(() =>
         {
             Entry entry = (Entry)sender;
             // Select-all on focus, except for an empty description.
@@ -145,12 +145,12 @@ public partial class DetalleGastoPage : ContentPage
                 entry.CursorPosition = 0;
                 entry.SelectionLength = entry.Text.Length;
             }
-        }));
+        });
     }
 
     private void Handle_GastoPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-        Dispatcher.Dispatch(new Action(() =>
+        Dispatcher.Dispatch(() =>
         {
             if (e.PropertyName == "Valor")
             {
@@ -181,7 +181,7 @@ public partial class DetalleGastoPage : ContentPage
                 }
             }
             _viewModel.CambiosRealizados = true;
-        }));
+        });
     }
 
     private void Handle_PagoOrGastoChanged(object sender, PropertyChangedEventArgs e)
@@ -191,7 +191,7 @@ public partial class DetalleGastoPage : ContentPage
 
     private void Descripcion_TextChanged(object sender, TextChangedEventArgs e)
     {
-        Dispatcher.Dispatch(new Action(() =>
+        Dispatcher.Dispatch(() =>
         {
             if (string.IsNullOrWhiteSpace(_viewModel.Gasto.Descripcion))
             {
@@ -201,7 +201,7 @@ public partial class DetalleGastoPage : ContentPage
             {
                 _viewModel.SugerenciaCommand.Execute(null);
             }
-        }));
+        });
     }
 
     private void PasarSugerencia_Tapped(object sender, EventArgs e)
@@ -211,14 +211,14 @@ public partial class DetalleGastoPage : ContentPage
             return;
         }
 
-        Dispatcher.Dispatch(new Action(() =>
+        Dispatcher.Dispatch(() =>
         {
             _viewModel.Gasto.Descripcion = _viewModel.Sugerencia;
             // Clearing the suggestion and hiding the button keeps the same text from being offered
             // again right after it is applied.
             _viewModel.Sugerencia = "";
             _viewModel.SugerenciaVisible = false;
-        }));
+        });
     }
 
     private void LabelTodo_Tapped(object sender, EventArgs e)
@@ -230,7 +230,7 @@ public partial class DetalleGastoPage : ContentPage
 
         Utils.SimularClickLabel((Label)sender);
 
-        Dispatcher.Dispatch(new Action(() => {
+        Dispatcher.Dispatch(() => {
             Label label = (Label)sender;
             if (label.AutomationId.StartsWith(DistribucionUsuario.TipoDistribucionUsuario.Pagos.ToString()))
             {
@@ -267,7 +267,7 @@ public partial class DetalleGastoPage : ContentPage
                 _viewModel.Gasto.Beneficios[Convert.ToInt32(label.AutomationId.Substring(DistribucionUsuario.TipoDistribucionUsuario.Beneficios.ToString().Length,
                     label.AutomationId.Length - DistribucionUsuario.TipoDistribucionUsuario.Beneficios.ToString().Length))].ValorUsuario = _viewModel.Gasto.Valor;
             }
-        }));
+        });
     }
 
     private void ButtonTodosPagos_Clicked(object sender, EventArgs e)
@@ -312,11 +312,11 @@ public partial class DetalleGastoPage : ContentPage
         {
             if (i <= resto - 1)
             {
-                distribucionesUsuarios[i].ValorUsuario = (double)(cantidad + 1);
+                distribucionesUsuarios[i].ValorUsuario = cantidad + 1;
             }
             else
             {
-                distribucionesUsuarios[i].ValorUsuario = (double)cantidad;
+                distribucionesUsuarios[i].ValorUsuario = cantidad;
             }
         }
     }
@@ -396,7 +396,7 @@ public partial class DetalleGastoPage : ContentPage
             entry.SetBinding(Entry.TextProperty, new Binding("Gasto." + tipoDistribucionUsuario.ToString() + "["
                 + j.ToString() + "].ValorUsuario", converter: currencyConverter));
             entry.Keyboard = Keyboard.Numeric;
-            entry.MaxLength = ConstApp.MaxCaracteresValorGasto; ;
+            entry.MaxLength = ConstApp.MaxCaracteresValorGasto;
             grid.Children.Add(entry);
             grid.SetColumn(entry, iColumna);
             grid.SetRow(entry, iFilaEncabezado);

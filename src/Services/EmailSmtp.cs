@@ -38,7 +38,7 @@ namespace CuentasClaras.Services
                 };
                 // emailsTo is passed through as given, so several recipients must already be
                 // comma-separated.
-                mail.To.Add(string.Join(",", emailsTo));
+                mail.To.Add(emailsTo);
 
                 if (reemplazarOtp)
                 {

@@ -44,8 +44,7 @@ namespace CuentasClaras.Services
             parametro.Llave = llave;
             parametro.Valor = valor;
             // The return value is the number of affected rows, not the row id.
-            int idReceipt = await _database.InsertOrReplaceAsync(parametro).ConfigureAwait(false);
-            return idReceipt;
+            return await _database.InsertOrReplaceAsync(parametro).ConfigureAwait(false);
         }
 
         //Recupera un parámetro del celular por su LLave unica

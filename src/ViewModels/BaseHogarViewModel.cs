@@ -198,11 +198,11 @@ namespace CuentasClaras.ViewModels
                     {
                         if (resultado.EmailRegistrado)
                         {
-                            string body1 = EmailSmtp.GetBodyBase($"<b>{WebUtility.HtmlEncode(App.UsuarioAutenticado!.Nombre)}</b> ({WebUtility.HtmlEncode(App.UsuarioAutenticado!.Email)}) te ha invitado a formar parte del grupo <b>{WebUtility.HtmlEncode(Hogar.Nombre)}</b>. " +
+                            string body = EmailSmtp.GetBodyBase($"<b>{WebUtility.HtmlEncode(App.UsuarioAutenticado!.Nombre)}</b> ({WebUtility.HtmlEncode(App.UsuarioAutenticado!.Email)}) te ha invitado a formar parte del grupo <b>{WebUtility.HtmlEncode(Hogar.Nombre)}</b>. " +
                             $"Ingresa a la App y acepta la invitación disponible en tus notificaciones, a las que puedes acceder desde el <b>{ConstApp.NombreMenuPrincipal}</b>.");
                             // A failed e-mail does not fail the invitation. The user can still
                             // accept it inside the app, and the message says so.
-                            var resultadoValidacionenvio = await EmailSmtp.EnviarEmail(emailUsuarioInvitar, EmailSmtp.GetSubject($"Te han invitado al grupo '{Hogar.Nombre}'"), body1, false);
+                            var resultadoValidacionenvio = await EmailSmtp.EnviarEmail(emailUsuarioInvitar, EmailSmtp.GetSubject($"Te han invitado al grupo '{Hogar.Nombre}'"), body, false);
 
                             string textoMostrarMensaje = "El usuario con e-mail " + emailUsuarioInvitar + " está registrado en la App." +
                                 " Tu invitación le ha sido enviada satisfactoriamente, una vez sea aceptada, el usuario se convertirá en un integrante de este grupo.";
@@ -212,13 +212,13 @@ namespace CuentasClaras.ViewModels
                             }
 
                             //Si aplica hacer refrescar la lista de solicitudes realizadas
-                            if (this is DetalleHogarViewModel)
+                            if (this is DetalleHogarViewModel detalleHogarViewModel)
                             {
                                 // IsBusy is cleared before the refresh because the refresh command
                                 // may return at once while busy. The finally block clears it
                                 // again.
                                 IsBusy = false;
-                                ((DetalleHogarViewModel)this).RefrescarListaCommand.Execute(null);
+                                detalleHogarViewModel.RefrescarListaCommand.Execute(null);
                             }
 
                             OnFinalizadoGeneral(FinalizadoGeneralEventArgs.TiposFinalizado.Ok, textoMostrarMensaje);
@@ -247,19 +247,19 @@ namespace CuentasClaras.ViewModels
 
                             if (realizarEnvioEmailInvitarRegistroApp)
                             {
-                                string body1 = EmailSmtp.GetBodyBase($"<b>{WebUtility.HtmlEncode(App.UsuarioAutenticado!.Nombre)}</b> ({WebUtility.HtmlEncode(App.UsuarioAutenticado.Email)}) te ha invitado a usar la App <b>{ConstApp.NombreApp}</b> y a formar parte del grupo <b>{WebUtility.HtmlEncode(Hogar.Nombre)}</b>. " +
+                                string body = EmailSmtp.GetBodyBase($"<b>{WebUtility.HtmlEncode(App.UsuarioAutenticado!.Nombre)}</b> ({WebUtility.HtmlEncode(App.UsuarioAutenticado.Email)}) te ha invitado a usar la App <b>{ConstApp.NombreApp}</b> y a formar parte del grupo <b>{WebUtility.HtmlEncode(Hogar.Nombre)}</b>. " +
                             $"Te invitamos a instalarla ({ConstApp.EmailLinkUrlApp}), registrarte y hacer parte del grupo al que te han invitado. Cuando te hayas registrado puedes aceptar la invitación que estará disponible en tus notificaciones, a las que puedes acceder desde el <b>{ConstApp.NombreMenuPrincipal}</b>.");
 
-                                var resultadoValidacionenvio = await EmailSmtp.EnviarEmail(emailUsuarioInvitar, EmailSmtp.GetSubject($@"{App.UsuarioAutenticado!.Nombre} te ha invitado a hacer parte de la App '{ConstApp.NombreApp}'"), body1, false);
+                                var resultadoValidacionenvio = await EmailSmtp.EnviarEmail(emailUsuarioInvitar, EmailSmtp.GetSubject($@"{App.UsuarioAutenticado!.Nombre} te ha invitado a hacer parte de la App '{ConstApp.NombreApp}'"), body, false);
                                 // The message shown depends only on whether the e-mail was sent.
                                 textoMostrarMensaje = resultadoValidacionenvio.Validado ? msgEmailValidado : msgEmailNoValidado;
                             }
 
                             //Si aplica hacer refrescar la lista de solicitudes realizadas
-                            if (this is DetalleHogarViewModel)
+                            if (this is DetalleHogarViewModel detalleHogarViewModel)
                             {
                                 IsBusy = false;
-                                ((DetalleHogarViewModel)this).RefrescarListaCommand.Execute(null);
+                                detalleHogarViewModel.RefrescarListaCommand.Execute(null);
                             }
 
                             OnFinalizadoGeneral(FinalizadoGeneralEventArgs.TiposFinalizado.Ok, textoMostrarMensaje);

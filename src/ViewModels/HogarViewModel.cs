@@ -306,11 +306,9 @@ internal class HogarViewModel : BaseHogarViewModel
 
         IsBusy = true;
 
-        var gastosPendientesSincro = new List<Gasto>();
-
         // Each expense found in local storage for this group is one that was recorded offline and
         // still needs uploading.
-        gastosPendientesSincro = await App.LocalDb.GetGastosHogarAsync(Hogar.Id).ConfigureAwait(false);
+        var gastosPendientesSincro = await App.LocalDb.GetGastosHogarAsync(Hogar.Id).ConfigureAwait(false);
 
         var cantidadSincronizar = gastosPendientesSincro.Count;
         var numGastosSincronizados = 0;
@@ -798,10 +796,10 @@ internal class HogarViewModel : BaseHogarViewModel
                 throw new Exception(v.Mensaje);
             }
         }
-        catch (Exception r)
+        catch (Exception ex)
         {
             OnFinalizadoGeneral(FinalizadoGeneralEventArgs.TiposFinalizado.ErrEmail,
-                $"{msgComplementoErr}: {r.Message}");
+                $"{msgComplementoErr}: {ex.Message}");
         }
         finally
         {
