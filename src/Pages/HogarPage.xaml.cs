@@ -425,11 +425,11 @@ public partial class HogarPage : ContentPage
                 // On Windows the question is split over two lines.
                 string pregunta = DeviceInfo.Platform == DevicePlatform.WinUI ? $"¿Deseas incluir el detalle de{"\n"}todos los movimientos?" : $"¿Deseas incluir el detalle de todos los movimientos?";
 
-                string answer = await DisplayActionSheet(pregunta, "Cancelar", null, "Sí", "No");
+                string answer = await DisplayActionSheet(pregunta, ConstApp.AlertCancelarCaption, null, "Sí", "No");
 
                 // The two checks also handle platforms that return null instead of the cancel
                 // text; only "Sí" turns on the movement detail.
-                if (answer != "Cancelar" && answer != null) //Si NO se pulsa el botón de 'Cancelar', en Iphone se interpreta como 'Cancelar'
+                if (answer != ConstApp.AlertCancelarCaption && answer != null) //Si NO se pulsa el botón de 'Cancelar', en Iphone se interpreta como 'Cancelar'
                 {
                     bool incluirDetalleMovimientos = (answer == "Sí"); //Si el botón pulsado es 'No', en Iphone se interpreta el null
 

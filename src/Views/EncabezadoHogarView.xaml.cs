@@ -85,11 +85,11 @@ public partial class EncabezadoHogarView : ContentView
                     string invitar = "Invitar a alguien a unirse";
                     string agregar = "Agregar directamente";
 
-                    string respuesta = await PageAux.DisplayActionSheet("¿Que tipo de integrante\ndeseas agregar?", "Cancelar", null, invitar, agregar);
+                    string respuesta = await PageAux.DisplayActionSheet("¿Que tipo de integrante\ndeseas agregar?", ConstApp.AlertCancelarCaption, null, invitar, agregar);
 
                     // DisplayActionSheet returns the cancel caption or null when dismissed, and in
                     // either case nothing is added.
-                    if(!(respuesta == "Cancelar" || respuesta==null))
+                    if(!(respuesta == ConstApp.AlertCancelarCaption || respuesta==null))
                     {
                         if(respuesta == invitar)
                         {
