@@ -262,7 +262,7 @@ namespace CuentasClaras
 
             Dispatcher.DispatchAsync(async () =>
             {
-                await Navigation.PushAsync(new ParrafosPage(ConstApp.NombreApp, Generales.ConstApp.NombreBotonTerminosUso, parrafos));
+                await Navigation.PushAsync(new ParrafosPage(ConstApp.NombreApp, ConstApp.NombreBotonTerminosUso, parrafos));
             });
         }
 

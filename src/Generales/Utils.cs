@@ -51,7 +51,7 @@ class Utils
 	{
 		string pass = "";
 		string caracteres = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
-		string numeros = "+*!";
+		string simbolos = "+*!";
 
 		int prob1 = probLetras + probNumeros;
 		int prob2 = prob1 + probSimbolos;
@@ -68,7 +68,7 @@ class Utils
 			else if (probabilidad < prob1)
 				pass += RandomNumberGenerator.GetInt32(10).ToString();
 			else
-				pass += numeros.Substring(RandomNumberGenerator.GetInt32(numeros.Length), 1);
+				pass += simbolos.Substring(RandomNumberGenerator.GetInt32(simbolos.Length), 1);
 		}
 
 		return pass;

@@ -32,7 +32,7 @@ public partial class AdministradorPage : ContentPage
 
         Dispatcher.DispatchAsync(async () =>
         {
-            int hogaresABorrar;
+            int cantidadABorrar;
             ICommand commandEjecutar;
             string itemsNombre;
             bool calculaPrevio;
@@ -44,28 +44,28 @@ public partial class AdministradorPage : ContentPage
                 // When the button still shows LabelCalcula, no count has been made yet, so the
                 // empty message adds a hint to calculate first.
                 calculaPrevio = _viewModel.LabelHogaresBorradosVencidos == _viewModel.LabelCalcula;
-                hogaresABorrar = _viewModel.HogaresBorradosVencidos.Count;
+                cantidadABorrar = _viewModel.HogaresBorradosVencidos.Count;
                 commandEjecutar = _viewModel.BorrarHogaresBorradosVencidosCommand;
                 itemsNombre = "grupos";
             }
             else if ((string)botonRef.CommandParameter == _viewModel.opBorrarUsuariosVencidos)
             {
                 calculaPrevio = _viewModel.LabelUsuariosVencidos == _viewModel.LabelCalcula;
-                hogaresABorrar = _viewModel.UsuariosVencidos.Count;
+                cantidadABorrar = _viewModel.UsuariosVencidos.Count;
                 commandEjecutar = _viewModel.BorrarUsuariosVencidosCommand;
                 itemsNombre = "usuarios";
             }
             else
             {
                 calculaPrevio = _viewModel.LabelGastosSinHogarBorrar == _viewModel.LabelCalcula;
-                hogaresABorrar = _viewModel.GastosSinHogar.Count;
+                cantidadABorrar = _viewModel.GastosSinHogar.Count;
                 commandEjecutar = _viewModel.BorrarGastosHuerfanosCommand;
                 itemsNombre = "movimientos";
             }
 
             // An empty list only warns; the delete command runs only after an explicit "Sí" on a
             // non-empty list.
-            if (hogaresABorrar == 0)
+            if (cantidadABorrar == 0)
             {
                 string msg = "No hay " + itemsNombre + " para borrar";
                 if (calculaPrevio)
@@ -78,7 +78,7 @@ public partial class AdministradorPage : ContentPage
             else
             {
                 var resp = await DisplayAlert(ConstApp.AlertTituloConfirmacion,
-                    $"Se borrarán {hogaresABorrar} {itemsNombre}. ¿Deseas continuar?.",
+                    $"Se borrarán {cantidadABorrar} {itemsNombre}. ¿Deseas continuar?.",
                     "Sí", "No");
                 if (resp)
                 {

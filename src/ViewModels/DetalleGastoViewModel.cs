@@ -281,9 +281,9 @@ namespace CuentasClaras.ViewModels
             }
 
             v = 0;
-            foreach (DistribucionUsuario pagado in Gasto.Beneficios)
+            foreach (DistribucionUsuario beneficio in Gasto.Beneficios)
             {
-                v += pagado.ValorUsuario;
+                v += beneficio.ValorUsuario;
             }
 
             if (v <= 0)

@@ -489,13 +489,13 @@ namespace CuentasClaras.ViewModels
                             {
                                 // The household id is passed as both the item id and the partition
                                 // key.
-                                Hogar hoga = await CosmosDb.GetItem<Hogar>(paramUltimoHogarVisitado.Valor, paramUltimoHogarVisitado.Valor);
+                                Hogar hogarVisitado = await CosmosDb.GetItem<Hogar>(paramUltimoHogarVisitado.Valor, paramUltimoHogarVisitado.Valor);
 
                                 // A household that was deleted since it was last visited is not
                                 // used as the redirect target.
-                                if (hoga != null && !hoga.Borrado)
+                                if (hogarVisitado != null && !hogarVisitado.Borrado)
                                 {
-                                    HogarRedireccionar = hoga;
+                                    HogarRedireccionar = hogarVisitado;
                                 }
                             }
                         }

@@ -85,11 +85,11 @@ public partial class ListaHogaresView : ContentView
 			// returns before the user answers and the restore runs later.
 			Dispatcher.DispatchAsync(async () =>
 			{
-                var delete = await PageAux.DisplayAlert(ConstApp.AlertTituloConfirmacion
+                var restaurar = await PageAux.DisplayAlert(ConstApp.AlertTituloConfirmacion
                 , "¿Deseas restaurar este grupo?"
                 , "Sí"
                 , "No");
-                if (delete)
+                if (restaurar)
                 {
                     _viewModel.RestaurarHogarCommand.Execute(data);
                 }
