@@ -152,7 +152,7 @@ public partial class DetalleGastoPage : ContentPage
     {
         Dispatcher.Dispatch(() =>
         {
-            if (e.PropertyName == "Valor")
+            if (e.PropertyName == nameof(Gasto.Valor))
             {
                 // Automatic fill from the total applies only to a new expense. It stops once the
                 // user edits a payment, a benefit or the description, or taps "Por igual" for

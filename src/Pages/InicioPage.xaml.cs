@@ -66,7 +66,7 @@ public partial class InicioPage : ContentPage
                 "¿Deseas cerrar sesión en este dispositivo?",
                 "Sí", "No"))
             {
-                _viewModel.CerrarSesionCommand.Execute(null!);
+                _viewModel.CerrarSesionCommand.Execute(null);
             }
         });
     }

@@ -35,7 +35,7 @@ namespace CuentasClaras.Services
             JwtSecurityTokenHandler tokenHandler = new();
 
             //Genero y guardo la clave nueva
-            await SecureStorage.SetAsync(JwtKeySS_Key, (Convert.ToBase64String(Utils.GenerateRandomBytes(24))).TrimEnd('=')).ConfigureAwait(false);
+            await SecureStorage.SetAsync(JwtKeySS_Key, Convert.ToBase64String(Utils.GenerateRandomBytes(24)).TrimEnd('=')).ConfigureAwait(false);
             // The key is read back from storage rather than taken from memory, so the token is
             // signed with what IsJwtTokenValid will later read.
             string? strJwtKeySS_Key = await SecureStorage.GetAsync(JwtKeySS_Key).ConfigureAwait(false);
@@ -97,7 +97,7 @@ namespace CuentasClaras.Services
                     ValidateIssuer = false,
                     ValidateAudience = false,
                     ClockSkew = TimeSpan.Zero
-                }, out SecurityToken? validatedToken);
+                }, out _);
 
                 return true;
             }
